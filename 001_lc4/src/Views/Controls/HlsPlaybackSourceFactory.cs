@@ -1,0 +1,34 @@
+using System;
+using System.Threading.Tasks;
+using Windows.Media.Core;
+using Windows.Media.Streaming.Adaptive;
+using Windows.Web.Http;
+
+namespace lc4.Views.Controls;
+
+public static class HlsPlaybackSourceFactory
+{
+    public static async Task<MediaSource?> CreateAsync(string manifestUrl, string cookieHeader)
+    {
+        var httpClient = new HttpClient();
+        // TryAppendWithoutValidation skips header parsing, so a cookie string the strict parser
+        // would reject is still sent with every manifest and segment request.
+        httpClient
+            .DefaultRequestHeaders
+            .TryAppendWithoutValidation("Cookie", cookieHeader);
+
+        var manifestUri = new Uri(manifestUrl);
+        var creationResult = await AdaptiveMediaSource.CreateFromUriAsync(
+            manifestUri,
+            httpClient
+        );
+
+        // Any non-success creation status yields null, so callers must handle a stream that could
+        // not be opened.
+        return creationResult.Status != AdaptiveMediaSourceCreationStatus.Success
+            ? null
+            : MediaSource.CreateFromAdaptiveMediaSource(
+                creationResult.MediaSource
+            );
+    }
+}

@@ -1,0 +1,14 @@
+namespace dorvovik.Models
+{
+    public class EntryEvent
+    {
+        public string parameters { get; set; } = string.Empty;
+        public long timestamp { get; set; } = 0;
+        public string? image_data { get; set; } = null;
+
+        /// <summary>
+        /// Has no initializer, so it stays null until assigned or deserialized.
+        /// </summary>
+        public string event_id { get; set; }
+    }
+}

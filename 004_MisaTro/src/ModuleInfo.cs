@@ -1,0 +1,7 @@
+namespace MisaTro
+{
+	public class ModuleInfo
+	{
+		public const string Version = "20260909_0";
+	}
+}

@@ -1,0 +1,16 @@
+using MisaTro.TelteVan.Rpc.Commands;
+
+namespace MisaTro.TelteVan.Rpc
+{
+    /// <summary>
+    /// Rpcコマンドを処理するハンドラ
+    /// </summary>
+    /// <typeparam name="TCommand">型</typeparam>
+    public interface IRpcCommandHandler<in TCommand> where TCommand : RpcCommand
+    {
+        /// <summary>
+        /// TCommand is contravariant, so a handler of a base command accepts derived commands.
+        /// </summary>
+        Task HandleAsync(TCommand command);
+    }
+}
