@@ -1,12 +1,11 @@
 using Microsoft.EntityFrameworkCore;
-using dorvovik.Util;
 
 namespace dorvovik.LocalDB
 {
     /// <summary>
     /// The database context contains collections for each of your entities.
     /// </summary>
-    public class LocalDBContext : DbContext
+    public partial class LocalDBContext : DbContext
     {
         private readonly string _dataSourcePath;
 

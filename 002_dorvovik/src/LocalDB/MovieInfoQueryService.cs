@@ -23,6 +23,10 @@ namespace dorvovik.LocalDB
         /// Gets or sets the local file path of the thumbnail image for this block.
         /// </summary>
         public string ThumbnailPath { get; set; } = string.Empty;
+        /// <summary>
+        /// Gets or sets the AI detection events that fall inside this block.
+        /// </summary>
+        public List<LocalDBContext.AiDetectionEvent> AiDetectionEvents { get; set; } = new();
     }
 
     /// <summary>
@@ -55,7 +59,7 @@ namespace dorvovik.LocalDB
     /// <summary>
     /// Provides query and aggregation logic for movie metadata stored in the local database.
     /// </summary>
-    public static class MovieInfoQueryService
+    public static partial class MovieInfoQueryService
     {
         // 1800 seconds = 30 minutes (半小時)
         private const long HalfHourSeconds = 30 * 60;
