@@ -112,6 +112,7 @@ namespace lc4.Models
         public bool event_sound { get; set; } = false;
         public double event_sound_volunme_level { get; set; } = 0.5; // Sound playback volume level [0.0 - 1.0]
         public string event_sound_filepath { get; set; } = "";  // Absolute sound file path
+        public bool event_app_notify { get; set; } = true;      // Notify the app (toast) of AI events
 
         // Input source connection
         public event EventHandler ConnectionChanged;

@@ -2,6 +2,7 @@ namespace lc4.Models
 {
     public class DeviceConfig
     {
+        public string name { get; set; } = "";   // Box name (the host name unless set)
         public int api_server_port { get; set; } = 50000;
         public int ext_communication_port { get; set; } = 50050;
         public int frame_server_port_base { get; set; } = 60000;

@@ -2,6 +2,17 @@ using System.Collections.Generic;
 
 namespace lc4.Models
 {
+    /// <summary>
+    /// An ONVIF device found by get_onvif_camera_list.
+    /// </summary>
+    public class OnvifCamera
+    {
+        public string name { get; set; } = string.Empty;
+        public string address { get; set; } = string.Empty;
+        public string service_host { get; set; } = string.Empty;   // device service URL
+        public bool need_login { get; set; }
+    }
+
     public class OnvifPTZPreset
     {
         public string token { get; set; } = string.Empty;
