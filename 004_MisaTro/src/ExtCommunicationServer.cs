@@ -313,16 +313,16 @@ public class ExtCommunicationServer : IDisposable
         {
             json = JsonSerializer.Serialize(new
             {
-                videos = Util.DShowUtil.ListVideoDevices(),
-                audios = Util.DShowUtil.ListAudioDevices()
+                video = Util.DShowUtil.ListVideoDevices(),
+                audio = Util.DShowUtil.ListAudioDevices()
             });
         }
         else
         {
             json = JsonSerializer.Serialize(new
             {
-                videos = Util.V4L2Ctl.ListDevices(),
-                audios = Util.ARecord.ListDevices()
+                video = Util.V4L2Ctl.ListDevices(),
+                audio = Util.ARecord.ListDevices()
             });
         }
         SendJsonResponse(context, json);
@@ -395,7 +395,7 @@ public class ExtCommunicationServer : IDisposable
         }
         using var reader = new StreamReader(context.Request.InputStream, context.Request.ContentEncoding);
         var bodyString = reader.ReadToEnd();
-        var (_, response, _) = DORVOVIKComunicator.SimpleAction(pipeName, action, bodyString, ct);
+        var response = DORVOVIKComunicator.SimpleAction(pipeName, action, bodyString, ct).response;
         SendResponse(context, "text/plain; charset=utf-8", Encoding.UTF8.GetBytes(response), null);
         try
         {

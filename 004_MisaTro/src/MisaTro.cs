@@ -4,7 +4,7 @@ using global::MisaTro.Models;
 using global::MisaTro.TelteVan;
 using global::MisaTro.TelteVan.Rpc;
 using global::MisaTro.TelteVan.Rpc.Commands;
-using global::MisaTro.LocalDB;
+using dorvovik.LocalDB;
 using global::MisaTro.License;
 using global::MisaTro.Util;
 using misatro.TelteVan;
@@ -251,7 +251,7 @@ public class MisaTro : IDisposable
         _extServer.OnRecvEntryEvent += this.OnRecvEntryEvent;
         _extServer.IsLoopbackOnly = IsLoopbackOnly;
         _extServer.Port = _config.ext_communication_port;
-        _extServer.Start(startListeningThreadNow: true);
+        _extServer.Start(accept_only_local: IsLoopbackOnly);
 
         if(IsEnableAICamera)
         {

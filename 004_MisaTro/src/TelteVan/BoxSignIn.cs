@@ -18,7 +18,7 @@ namespace MisaTro.TelteVan
             string step,
             HttpStatusCode? statusCode,
             string? errorCode,
-            bool isTransient,
+            bool isTransient = false,
             Exception? inner = null)
             : base(message, inner)
         {

@@ -1,6 +1,7 @@
 using Amazon.S3;
 using Amazon.S3.Model;
 using MisaTro.Models;
+using MisaTro.TelteVan.Rpc;
 using System;
 using System.Collections.Generic;
 using System.IO.Compression;
