@@ -6,7 +6,7 @@ using System.Text.Json;
 using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using lc4.Models;
-using lc4.Models.Camera;
+using static lc4.Models.Camera;
 using lc4.Services;
 using lc4.Services.Api;
 using lc4.Views.Dialogs;
@@ -786,7 +786,7 @@ public sealed partial class ConnectCameraPanel : UserControl, IDialogContent
         var url = uri.Scheme + "://";
         if (camera.need_login)
             url += Uri.EscapeDataString(user) + ":" + Uri.EscapeDataString(pass) + "@";
-        url += $"{uri.Host}:{uri.Port}{uri.AbsolutePath}";
+        url += uri.Authority + uri.PathAndQuery;
 
         Result.Type = InputVideoType.Onvif;
         Result.InputCommand = "-i " + url;

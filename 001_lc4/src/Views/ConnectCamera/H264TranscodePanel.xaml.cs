@@ -36,12 +36,12 @@ public sealed partial class H264TranscodePanel : UserControl
     /// Validates the current settings before enabling this codec.
     /// </summary>
     /// <returns>Validate result and error message.</returns>
-    public (bool result, string message) Validate()
+    public (bool result, string? message) Validate()
     {
         // These lower bounds match the NumberBox Minimum values in the XAML.
         if (!int.TryParse(this.EncodeBitrateNumberBox.Text, out int bitrate) || bitrate < 100)
         {
-            return (false, Resources.GetString("InvalidEncodeBitrate"));
+            return (false, Services.Resources.GetString("InvalidEncodeBitrate"));
         }
 
         if (this.ChangeSizeAndFramerateSwitch.IsOn)
@@ -51,12 +51,12 @@ public sealed partial class H264TranscodePanel : UserControl
                 width < 100 ||
                 height < 100)
             {
-                return (false, Resources.GetString("InvalidVideoResolution"));
+                return (false, Services.Resources.GetString("InvalidVideoResolution"));
             }
 
             if (!int.TryParse(this.VideoFramerateNumberBox.Text, out int _))
             {
-                return (false, Resources.GetString("InvalidFramerate"));
+                return (false, Services.Resources.GetString("InvalidFramerate"));
             }
         }
 

@@ -10,7 +10,7 @@ public static class HlsPlaybackSourceFactory
 {
     public static async Task<MediaSource?> CreateAsync(string manifestUrl, string cookieHeader)
     {
-        var httpClient = new HttpClient();
+        var httpClient = new Windows.Web.Http.HttpClient();
         // TryAppendWithoutValidation skips header parsing, so a cookie string the strict parser
         // would reject is still sent with every manifest and segment request.
         httpClient

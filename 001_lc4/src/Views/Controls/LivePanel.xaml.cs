@@ -16,7 +16,7 @@ using Microsoft.UI.Xaml.Shapes;
 
 namespace lc4.Views.Controls;
 
-public sealed partial class LivePanel : global::Microsoft.UI.Xaml.Controls.UserControl, global::Microsoft.UI.Xaml.Markup.IComponentConnector
+public sealed partial class LivePanel : global::Microsoft.UI.Xaml.Controls.UserControl
 {
 
     private lc4.Models.Camera _camera;

@@ -503,7 +503,7 @@ namespace lc4.Views.Controls
                 {
                     // Paired with the stop in finally so the animation ends whether the download
                     // succeeds or fails.
-                    VideoPlayer.StartDownloadButtonAnimation();
+                    VideoPlayer.StartDownloadButtonAnimation(0.5);
                     var movieData = await EllefenApiClient.DownloadMovieAsync(Camera, epochTime, duration);
                     await File.WriteAllBytesAsync(result.Path, movieData);
                 }

@@ -486,7 +486,7 @@ namespace lc4.Views.CameraPopup.Settings
             {
                 Log.Error(ex, "EllefenApiClient.GetAIConfigAsync failed.");
 
-                _ = Popup.ShowError(
+                Popup.ShowError(
                     Resources.GetString("PleaseRemoveCameraAndReconnect"),
                     Resources.GetString("FailedToLoadAISettings"),
                     XamlRoot

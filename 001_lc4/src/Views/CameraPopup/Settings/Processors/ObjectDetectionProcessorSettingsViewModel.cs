@@ -1,6 +1,5 @@
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using lc4.Core.Common;
 using lc4.Models;
 using System.Collections.ObjectModel;
 using System.Text.Json.Serialization;
