@@ -13,6 +13,9 @@ namespace lc4.Models
         /// true: 起動時に Version.json を取得して更新通知する / false: 行わない(既定は行う)
         public bool EnableVersionCheck { get; set; } = true;
 
+        /// 最新バージョン情報(Version.json)の取得先。空なら確認しない。
+        public string VersionCheckUrl { get; set; } = "https://lc4.vendor.example/Version.json";
+
         /// <summary>
         /// The path is fixed under App.UserDataFolderPath when the type is first used.
         /// </summary>

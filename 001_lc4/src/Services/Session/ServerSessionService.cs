@@ -2,7 +2,7 @@ using System.Net;
 
 using lc4.Exceptions;
 
-namespace lc4.Messages;
+namespace lc4.Services.Session;
 
 public class ServerSessionService : IDisposable {
     private readonly HttpClientHandler _handler;
