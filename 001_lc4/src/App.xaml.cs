@@ -145,7 +145,8 @@ namespace lc4
             // quit gracefully
             AppDomain.CurrentDomain.ProcessExit += CurrentDomain_ProcessExit;
 
-            ServerSessionManager.SessionExpired += boxId => { };
+            // 302 を受けたセッションは同じ資格情報でログインし直す
+            ServerSessionManager.SessionExpired += boxId => _ = ReLoginAsync(boxId);
 
             LogLevelSwitch.MinimumLevel = LogEventLevel.Information;
 
@@ -216,7 +217,6 @@ namespace lc4
                 var startupTask = StartApiServerAsync(cts.Token);
 
                 // ApiServer 起動が 10 秒以上かかる場合はローディング dialog を表示して待つ。
-                await _apiServer!.InitializeAsync();
                 // Startup is only awaited silently for 10 seconds. After that a cancelable loading
                 // dialog appears, and its token cancels cts. The resulting
                 // OperationCanceledException from startupTask is what marks the startup as
@@ -367,7 +367,7 @@ namespace lc4
         {
             return
             [
-                InitializeRegisteredDeviceAsync($"http://127.0.0.1:{_apiServer!.AppPort}", OSPlatform.Windows, "cap", "cap"),
+                InitializeRegisteredDeviceAsync($"http://127.0.0.1:{_apiServer!.AppPort}", OSPlatform.Windows, DeviceUser, DevicePassword),
             ];
         }
         private void ClearRegisteredDevices()
@@ -384,6 +384,38 @@ namespace lc4
         {
             Devices.Add(device);
             await LoadCamerasAsync(device);
+        }
+
+        private const string DeviceUser = "cap";
+        private const string DevicePassword = "cap";
+
+        private static async Task ReLoginAsync(string boxId)
+        {
+            try
+            {
+                var session = ServerSessionManager.Get(boxId);
+                if (session != null)
+                    await session.LoginAsync(DeviceUser, DevicePassword);
+            }
+            catch (Exception ex)
+            {
+                Log.Error(ex, "Re-login failed. BoxId={BoxId}", boxId);
+            }
+        }
+
+        /// <summary>The local box's licence as last read (shown by MainWindow and About).</summary>
+        public static LicenseInfo? LicenseInfo => (Current as App)?._mainWindow?.LicenseInfo;
+        public static event EventHandler<LicenseInfo>? LicenseInfoChanged;
+
+        /// <summary>
+        /// Reads the local box's licence again, e.g. after an activation, and updates the labels.
+        /// </summary>
+        public static async Task RefreshLicenseInfoAsync(EllefenDevice device)
+        {
+            if (!device.IsLocalDevice || Current is not App app || app._mainWindow == null) return;
+            var info = await device.CheckLicenseAsync();
+            app._mainWindow.LicenseInfo = info;
+            LicenseInfoChanged?.Invoke(app, info);
         }
 
         private async Task InitializeRegisteredDeviceAsync(string url, OSPlatform platform, string user, string pass)

@@ -37,8 +37,8 @@ namespace lc4
         public IRelayCommand OpenSystemSettingsCommand { get; }
 
         // ライセンス情報
-        private LicenseInfo _licenseInfo;
-        public LicenseInfo LicenseInfo
+        private LicenseInfo? _licenseInfo;
+        public LicenseInfo? LicenseInfo
         {
             get
             {
@@ -50,24 +50,26 @@ namespace lc4
                 // A null value is stored, but the label keeps its previous text and visibility.
                 if (value == null) { return; }
 
-                var licenseMessage = "";
-                // Any check result other than Success or NotFound shows the invalid-licence
-                // message.
-                switch (value.Check)
-                {
-                    case LicenseCheck.Success:
-                        licenseMessage = Resources.GetString("LicenseId") + " " + value.LicenseId;
-                        break;
-                    case LicenseCheck.NotFound:
-                        licenseMessage = Resources.GetString("FreeLicense");
-                        break;
-                    default:
-                        licenseMessage = Resources.GetString("InvalidLicenseFile");
-                        break;
-                }
-
-                LicenseInfoText.Text = licenseMessage;
+                LicenseInfoText.Text = DescribeLicense(value);
                 LicenseInfoText.Visibility = Visibility.Visible;
+            }
+        }
+
+        /// <summary>
+        /// Label text of a licence (also shown by the About window).
+        /// </summary>
+        public static string DescribeLicense(LicenseInfo info)
+        {
+            // Any check result other than Valid or NotFound shows the invalid-licence
+            // message.
+            switch (info.Check)
+            {
+                case LicenseCheck.Valid:
+                    return Resources.GetString("LicenseId") + " " + info.LicenseId;
+                case LicenseCheck.NotFound:
+                    return Resources.GetString("FreeLicense");
+                default:
+                    return Resources.GetString("InvalidLicenseFile");
             }
         }
 

@@ -1,5 +1,4 @@
 using lc4.Exceptions;
-using lc4.Helpers;
 using lc4.Services;
 using lc4.Services.Api;
 using lc4.Services.Session;

@@ -43,7 +43,7 @@ public static class EllefenApiClient
         => PostJsonAsync(camera.Device.Session, $"/api/cameras/{camera.no}/set_capinfo", camera, ct);
 
     public static Task DeleteCameraAsync(Camera camera, CancellationToken ct = default)
-        => DeleteAsync(camera.Device.Session, $"/api/cameras/{camera.no}/dell_capinfo", ct);
+        => DeleteAsync(camera.Device.Session, $"/api/cameras/{camera.no}/del_capinfo", ct);
 
     public static Task<CaptureDevice> SearchLocalDevicesAsync(ServerSessionService session, CancellationToken ct = default)
         => GetAsync<CaptureDevice>(session, "/api/capture/0/get_capture_device_list", ct: ct);

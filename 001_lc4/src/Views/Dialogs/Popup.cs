@@ -99,6 +99,48 @@ public static class Popup
         return new WindowLoadingScope(window!);
     }
 
+    /// <summary>
+    /// 打开可取消的加载中提示。用户按取消(或关闭)时 CancellationToken 被取消；Dispose 关闭且不取消。
+    /// </summary>
+    public static CancelableLoadingScope ShowCancelableLoading(string message = "", string? title = null)
+    {
+        title ??= Resources.GetString("Processing");
+
+        PopupMessageWindow? window = null;
+        RunOnUIThreadSync(() =>
+        {
+            window = new PopupMessageWindow(PopupKind.CancelableLoading, message, title);
+            window.Activate();
+        });
+        return new CancelableLoadingScope(window!);
+    }
+
+    public sealed class CancelableLoadingScope : IDisposable
+    {
+        private readonly PopupMessageWindow _window;
+        private readonly CancellationTokenSource _cts = new();
+        private bool _disposed;
+
+        public CancellationToken CancellationToken => _cts.Token;
+
+        internal CancelableLoadingScope(PopupMessageWindow window)
+        {
+            _window = window;
+            // The window closes by the user only through its cancel or close button.
+            _ = window.WaitForResultAsync().ContinueWith(_ =>
+            {
+                if (!_disposed) _cts.Cancel();
+            }, TaskScheduler.Default);
+        }
+
+        public void Dispose()
+        {
+            if (_disposed) return;
+            _disposed = true;
+            RunOnUIThread(() => _window.Close());
+        }
+    }
+
     private static void ShowSingleButtonPopup(PopupKind kind, string message, string title, XamlRoot? xamlRoot)
     {
         // 不阻塞调用方：弹窗需等用户点 OK。

@@ -67,6 +67,7 @@ public sealed partial class PopupMessageBody : UserControl
                 break;
 
             case PopupKind.Loading:
+            case PopupKind.CancelableLoading:
                 IconGlyph.Visibility  = Visibility.Collapsed;
                 LoadingRing.Visibility = Visibility.Visible;
                 LoadingRing.IsActive   = true;

@@ -88,6 +88,13 @@ public sealed partial class PopupMessageWindow : Window
                 // from code.
                 CloseButton.Visibility        = Visibility.Collapsed;
                 break;
+
+            case PopupKind.CancelableLoading:
+                // The single button cancels; closing the window cancels too.
+                SingleButtonPanel.Visibility  = Visibility.Visible;
+                ConfirmButtonPanel.Visibility = Visibility.Collapsed;
+                OkButton.Content              = Resources.GetString("Cancel");
+                break;
         }
     }
 

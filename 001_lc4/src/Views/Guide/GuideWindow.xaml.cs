@@ -55,7 +55,7 @@ public sealed partial class GuideWindow : Window
             presenter.SetBorderAndTitleBar(true, false);
 
         // Icon
-        AppWindow.SetIcon("Assets/app.ico");
+        AppWindow.SetIcon(Path.Combine(AppContext.BaseDirectory, "Assets", "app.ico"));
 
         // Center window on the primary display
         CenterOnPrimaryDisplay(500, 400);

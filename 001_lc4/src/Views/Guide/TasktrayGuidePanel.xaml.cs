@@ -1,4 +1,3 @@
-using Microsoft.Graphics.Canvas.Effects;
 using Microsoft.UI.Composition.Interactions;
 using Microsoft.UI.Input;
 using Microsoft.UI.Xaml;

@@ -1,6 +1,7 @@
 using System.Diagnostics;
 using System.Text;
 using lc4.Models;
+using MisaTro.License;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Input;
@@ -134,7 +135,7 @@ public sealed partial class LicenseActivationPage : Page {
                 // An empty request is ambiguous; the key status separates a device key fault from
                 // any other export failure.
                 string status = await Device.GetDeviceKeyStatusAsync();
-                if (status.ToLower() != "ok") {
+                if (status.ToLower() != "valid") {
                     string message = lc4.Services.Resources.GetString("ActivationError_DeviceKeyError");
                     if (Device.IsLocalDevice) {
                         OfflineRepairButton.Visibility = Visibility.Visible;
@@ -201,7 +202,7 @@ public sealed partial class LicenseActivationPage : Page {
 
             string json = await File.ReadAllTextAsync(file.Path);
             LicenseInfo check = await Device.ImportLicenseAsync(json);
-            if (check.Check != LicenseCheck.Ok) {
+            if (check.Check != LicenseCheck.Valid) {
                 var (title, message) = DescribeCheck(check.Check);
                 Show(OfflineInfo, InfoBarSeverity.Error, title, message);
                 return;
@@ -255,9 +256,9 @@ public sealed partial class LicenseActivationPage : Page {
                 await process.WaitForExitAsync();
                 if (process.ExitCode == 0 ) {
                     string status = await Device.GetDeviceKeyStatusAsync();
-                    // Success needs both a zero exit code and the device reporting an "ok" key
+                    // Success needs both a zero exit code and the device reporting a "Valid" key
                     // status; only then is the repair button hidden.
-                    if (status.ToLower() == "ok") {
+                    if (status.ToLower() == "valid") {
                         Show(infoBar, InfoBarSeverity.Success, lc4.Services.Resources.GetString("SuccessToRepaier"));
                         repairButton.Visibility = Visibility.Collapsed;
                     } else {

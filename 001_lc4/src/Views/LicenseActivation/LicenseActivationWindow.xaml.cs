@@ -55,7 +55,7 @@ public sealed partial class LicenseActivationWindow : Window
             presenter.SetBorderAndTitleBar(true, false);
 
         // Icon
-        AppWindow.SetIcon("Assets/app.ico");
+        AppWindow.SetIcon(Path.Combine(AppContext.BaseDirectory, "Assets", "app.ico"));
 
         // Center window on the primary display
         CenterOnPrimaryDisplay(700, 750);
@@ -63,6 +63,9 @@ public sealed partial class LicenseActivationWindow : Window
         this.Closed += (_, _) => { _window = null; };
         // The page gets this window as its navigation parameter.
         RootFrame.Navigate(typeof(LicenseActivationPage), this);
+        // After an activation the labels showing the licence are read again.
+        if (RootFrame.Content is LicenseActivationPage page)
+            page.Activated += async (_, _) => await App.RefreshLicenseInfoAsync(Device);
     }
     void CenterOnPrimaryDisplay(int width, int height)
     {

@@ -107,7 +107,7 @@ public sealed partial class SelectRecStoragePanel : UserControl, IDialogContent
         catch (Exception ex)
         {
             Log.Error(ex, "SelectRecStoragePanel ScanExtStorageAsync failed.");
-            this.ShowError(Resources.GetString("OperationCouldNotBeCompleted"));
+            this.ShowError(Services.Resources.GetString("OperationCouldNotBeCompleted"));
         }
     }
 
@@ -118,7 +118,7 @@ public sealed partial class SelectRecStoragePanel : UserControl, IDialogContent
     {
         if (this.ExtStorageComboBox.SelectedIndex < 0)
         {
-            this.ShowError(Resources.GetString("PleaseSelectStorage"));
+            this.ShowError(Services.Resources.GetString("PleaseSelectStorage"));
             return false;
         }
 
@@ -167,7 +167,7 @@ public sealed partial class SelectRecStoragePanel : UserControl, IDialogContent
 
     private async void RescanExtStorageButton_Click(object sender, RoutedEventArgs e)
     {
-        this.ShowLoading(Resources.GetString("Searching"));
+        this.ShowLoading(Services.Resources.GetString("Searching"));
         await this.ScanExtStorageAsync();
         this.HideLoading();
     }
@@ -197,7 +197,7 @@ public sealed partial class SelectRecStoragePanel : UserControl, IDialogContent
     {
         if (!IsUncPath(this.UncPath.Text))
         {
-            this.ShowError(Resources.GetString("PleaseEnterValidNetworkPath"));
+            this.ShowError(Services.Resources.GetString("PleaseEnterValidNetworkPath"));
             return false;
         }
 
@@ -217,23 +217,23 @@ public sealed partial class SelectRecStoragePanel : UserControl, IDialogContent
 
         var uncPath = this.UncPath.Text;
         var username = this.UserNameTextBox.Text;
-        var password = this.PasswordTextBox.Text;
+        var password = this.PasswordBox.Password;
 
         try 
         {
-            this.ShowLoading(Resources.GetString("Checking"));
+            this.ShowLoading(Services.Resources.GetString("Checking"));
             
             // Both a false result and an exception end up with the loading overlay hidden, because
             // of the finally block.
             var success = await EllefenApiClient.CheckSmbConnectionAsync(this._device, uncPath, username, password);
-            this.SmbConnectionCheckInfoBar.Message = Resources.GetString(success ? "Successful" : "Failed");
+            this.SmbConnectionCheckInfoBar.Message = Services.Resources.GetString(success ? "Successful" : "Failed");
             this.SmbConnectionCheckInfoBar.Severity = success ? InfoBarSeverity.Success : InfoBarSeverity.Error;
             this.SmbConnectionCheckInfoBar.IsOpen = true;
         }
         catch (Exception ex)
         {
             Log.Error(ex, "SelectRecStoragePanel CheckSmbConnectionAsync failed.");
-            this.ShowError(Resources.GetString("OperationCouldNotBeCompleted"));
+            this.ShowError(Services.Resources.GetString("OperationCouldNotBeCompleted"));
         }
         finally
         {
@@ -245,7 +245,7 @@ public sealed partial class SelectRecStoragePanel : UserControl, IDialogContent
     {
         string uncPath = this.UncPath.Text;
         string user = this.UserNameTextBox.Text;
-        string pass = this.PasswordTextBox.Text;
+        string pass = this.PasswordBox.Password;
         string basePath = this.SmbStoragePath.Text;
         // Same rule as for external storage: leading slashes are removed and the path stays
         // relative.
@@ -326,7 +326,7 @@ public sealed partial class SelectRecStoragePanel : UserControl, IDialogContent
         switch (mode)
         {
             case ConnectionType.ExtStorage:
-                this.ShowLoading(Resources.GetString("Searching"));
+                this.ShowLoading(Services.Resources.GetString("Searching"));
                 await this.ScanExtStorageAsync();
                 // The external panel is shown only after the scan finishes, so the list is already
                 // filled when it appears.
@@ -357,7 +357,7 @@ public sealed partial class SelectRecStoragePanel : UserControl, IDialogContent
             case ConnectionType.Smb:
                 return this.ValidateSmb();
             default:
-                this.ShowError(Resources.GetString("PleaseSelectConnectType"));
+                this.ShowError(Services.Resources.GetString("PleaseSelectConnectType"));
                 return false;
         }
     }

@@ -43,7 +43,7 @@ public sealed partial class SystemSettingsWindow : PlacementStoreWindow
 
         this.Presenter?.SetBorderAndTitleBar(true, false);
 
-        this.AppWindow.SetIcon("Assets/app.ico");
+        this.AppWindow.SetIcon(Path.Combine(AppContext.BaseDirectory, "Assets", "app.ico"));
 
         this.AppWindow.Changed += this.AppWindow_Changed;
         this.Closed += this.SystemSettingsWindow_Closed;
