@@ -228,6 +228,7 @@ namespace dorvovik
             _extCommunicator = new ExtCommunicator()
             {
                 PipeName = this.PipeName,
+                Status = this.Status.ToString(),
             };
             _extCommunicator.OnRecvExtCommand += OnRecvExtCommand;
             _extCommunicator.Start();

@@ -119,7 +119,7 @@ internal class Program
             if (frame_grab_fps != null)
             {
                 Log.Info($"Change frame grab fps {dorvovik.FrameGrabFps} -> {frame_grab_fps}");
-                dorvovik.FrameGrabFps = float.Parse(frame_grab_fps);
+                dorvovik.FrameGrabFps = float.Parse(frame_grab_fps, System.Globalization.CultureInfo.InvariantCulture);
             }
 
             string? connect_timeout_sec = Environment.GetEnvironmentVariable("CONNECT_TIMEOUT_SEC");

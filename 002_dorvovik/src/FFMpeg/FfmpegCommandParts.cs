@@ -18,9 +18,10 @@ namespace dorvovik.FFMpeg
         /// <summary>Audio stream inputs for this camera.</summary>
         public List<FfmpegInput> AudioInputs { get; set; } = new();
 
-        /// <summary>Encode options for this camera.</summary>
+        /// <summary>Encode options for this camera (filter, codec, etc.).</summary>
         public string EncodeOptions { get; set; } = string.Empty;
 
+        /// <summary>Options before all inputs (e.g. -y, -loglevel).</summary>
         public string GlobalOptions { get; set; } = string.Empty;
     }
 

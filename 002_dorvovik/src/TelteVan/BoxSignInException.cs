@@ -22,7 +22,7 @@ public sealed class BoxSignInException : Exception
         string step,
         HttpStatusCode? statusCode,
         string errorCode,
-        bool isTransient,
+        bool isTransient = false,
         Exception inner = null)
         : base(message, inner)
     {

@@ -39,6 +39,11 @@ public class LiveStreamCommandHandler : IRpcCommandHandler<LiveStreamCommand>, I
 
     public event EventHandler? FrameSet;
 
+    /// <summary>
+    /// Raised with true/false when the cloud asks to start/stop recording.
+    /// </summary>
+    public event EventHandler<bool>? OnRecvRecordingCommand;
+
     // Upload debounce control
     public int LiveFrameIntervalMs { get; set; } = 100;  // Minimum upload interval (10fps)
     /// <summary>

@@ -19,11 +19,11 @@ public class UploadContentCommandHandler : IRpcCommandHandler<UploadContentComma
     public byte[]? CurrentFrame { get; set; }
     public bool IsRecording { get; set; } = false;
 
-    private readonly AmazonS3Client _s3Client = new AmazonS3Client();
+    private readonly AmazonS3Client _s3Client = new AmazonS3Client(EllefenSignInManager.Credentials, EllefenSignInManager.Region);
 
-    public UploadContentCommandHandler(string contents_path)
+    public UploadContentCommandHandler(string? contents_path)
     {
-        _contents_path = contents_path;
+        _contents_path = contents_path ?? string.Empty;
     }
 
     public void Dispose()
