@@ -315,7 +315,7 @@ public static class ApiServerHost
             {
                 ctx.Response.ContentType = "text/event-stream";
                 ctx.Response.Headers.CacheControl = "no-cache";
-                await ctx.Response.StartAsync(ctx.RequestAborted);
+                await ctx.Response.Body.FlushAsync(ctx.RequestAborted);   // headers go out now, before the first event
                 await foreach (var line in ch.Reader.ReadAllAsync(ctx.RequestAborted))
                 {
                     await ctx.Response.WriteAsync($"data: {line}\n\n", ctx.RequestAborted);
