@@ -230,8 +230,7 @@ public class MisaTro : IDisposable
             var env_root_path = Environment.GetEnvironmentVariable("MOUNT_ROOT_PATH");
             if(env_root_path == null && IsOSPlatform(OSPlatform.Linux))
             {
-                Console.WriteLine("Invalid enviroments! [MOUNT_ROOT_PATH]");
-                return;
+                throw new InvalidOperationException("Invalid enviroments! [MOUNT_ROOT_PATH]");
             }
             if (env_root_path != null)
             {

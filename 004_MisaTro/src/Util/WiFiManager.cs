@@ -169,11 +169,12 @@ internal class WiFiManager
                 // When SSID contains ':' (Ex: "Hotel:Free WiFi"), forward split would break.
                 var parts = line.Split(':');
                 if (parts.Length < 3) return null;
-                // Fields are taken from the end because the SSID may hold ':'. For "a:b:WPA2:72",
-                // the signal is 72, security is "WPA2" and the SSID is "a:b".
+                // Fields are taken from the end because the SSID may hold ':', which nmcli -t
+                // escapes as "\:". For "a\:b:WPA2:72", the signal is 72, security is "WPA2" and
+                // the SSID is "a:b".
                 string signalStr = parts[^1];
                 string security = parts[^2];
-                string ssid = string.Join(":", parts[..^2]);
+                string ssid = string.Join(":", parts[..^2]).Replace("\\:", ":");
 
                 // nmcli shows "--" for an open network, and an empty field is treated the same
                 // way.
