@@ -98,6 +98,7 @@ namespace lc4.Views.Controls
             VideoPlayer.MediaFailed += Player_MediaFailed;
             VideoPlayer.MaximizeStateChanged += Player_MaximizeStateChanged;
             VideoPlayer.DownloadButtonClicked += Player_DownloadButtonClicked;
+            VideoPlayer.StateChanged += Player_CurrentStateChanged;
 
             // Attach timeline event handlers
             Timeline.GroupSelected += Timeline_GroupSelected;

@@ -342,8 +342,9 @@ namespace lc4.Views.CameraPopup.Settings
 
         partial void OnIsEnableEventRecordingChanged(bool value)
         {
-            // Only warns; event recording stays enabled even without recording storage.
-            if (value && !_camera!.Device.IsRecordingStorageConfigured)
+            // Only warns; event recording stays enabled even without recording storage. Values set
+            // while loading the camera are not user edits and give no warning.
+            if (value && !_isInitializingAiConfigProp && !_camera!.Device.IsRecordingStorageConfigured)
             {
                 Popup.ShowMessage(
                     Resources.GetString("NoRecordingStorageError"),
@@ -447,6 +448,7 @@ namespace lc4.Views.CameraPopup.Settings
             _aiConfigProperties.Add(nameof(IsEnablePopupSound));
             _aiConfigProperties.Add(nameof(PopupSoundVolume));
             _aiConfigProperties.Add(nameof(PopupSoundFilePath));
+            _aiConfigProperties.Add(nameof(PopupSoundSourceIndex));
 
             PropertyChanged += (s, e) =>
             {
@@ -590,6 +592,8 @@ namespace lc4.Views.CameraPopup.Settings
             IsEnablePopupSound = _camera.event_sound;
             PopupSoundVolume = _camera.event_sound_volunme_level;
             PopupSoundFilePath = _camera.event_sound_filepath;
+            // An empty path is the built-in sound (index 0); a stored file is the custom sound.
+            PopupSoundSourceIndex = string.IsNullOrEmpty(_camera.event_sound_filepath) ? 0 : 1;
             LoadProcessors();
         }
 

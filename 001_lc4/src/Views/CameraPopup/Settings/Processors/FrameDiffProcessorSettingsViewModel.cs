@@ -82,10 +82,11 @@ public partial class FrameDiffProcessorSettingsViewModel : ProcessorSettingsView
         var popup = new Controls.DetectionAreaEditor(Camera);
         popup.SetPoints(DetectionAreaPoints);
         if(await Dialogs.Dialog.ShowDialogAsync(Resources.GetString("DetectionAreaSettings"), Resources.GetString("Update"),
-                                                Resources.GetString("Cancel"), popup, XamlRoot))
+                                                Resources.GetString("Cancel"), popup, XamlRoot)
+            && popup.CanSave)
         {
             // The list is copied so later edits in the editor do not change the saved area unless
-            // the user confirms again.
+            // the user confirms again. An outline still being drawn (CanSave false) is not taken.
             DetectionAreaPoints = popup.Points.ToList();
         }
         // The editor is stopped whether the dialog was confirmed or cancelled.
