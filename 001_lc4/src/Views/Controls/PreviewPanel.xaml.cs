@@ -151,6 +151,10 @@ public sealed partial class PreviewPanel : UserControl, IDisposable
             {
                 var jpeg = await EllefenApiClient.GetVideoFrameAsync(camera, default);
                 await DecodeAndSwapAsync(jpeg);
+                // The list's recording indicator follows the camera, which only an open live view
+                // updates otherwise.
+                var status = await EllefenApiClient.GetRecordingStatusAsync(camera, ct);
+                _dispatcherQueue.TryEnqueue(() => camera.IsRecording = status == "Recording");
                 _dispatcherQueue.TryEnqueue(() => LoadingRing.Visibility = Visibility.Collapsed);
             }
             catch (OperationCanceledException)
