@@ -1,0 +1,22 @@
+@echo off
+rem lc4 starts this as watcher\dorvovik_release.bat: the box, MisaTro (watcher\MisaTro\), which starts one
+rem dorvovik (watcher\dorvovik\) per camera, with the environment both read. Data lives under
+rem %ProgramData%\JaldaRo\LiveCapture4; lc4 reads api_server_port from dorvovik\camera_config.json there.
+setlocal
+set DATA_DIR=%ProgramData%\JaldaRo\LiveCapture4
+if not exist "%DATA_DIR%\dorvovik" mkdir "%DATA_DIR%\dorvovik"
+if not exist "%DATA_DIR%\recordings" mkdir "%DATA_DIR%\recordings"
+
+set DORVOVIK_MODULE_PATH=%~dp0dorvovik\dorvovik.exe
+set DORVOVIK_LAUNCH_CONFIG_PATH=%DATA_DIR%\dorvovik\camera_config.json
+set BOXID_FILE_PATH=%DATA_DIR%\dorvovik\boxid
+set LOCALDB_FILEPATH=%DATA_DIR%\dorvovik\local.db
+set MOUNT_ROOT_PATH=%DATA_DIR%\recordings
+set AICAMERA_CONFIG_FILE_DIR=%DATA_DIR%\aiconfig
+set LICENSE_FILE_PATH=%DATA_DIR%\license\license.json
+rem The licence server's verifying key (X.509 SubjectPublicKeyInfo, base64) and its activation endpoint
+rem on this machine (stubs/license_server, which refuses every activation).
+set LICENSE_PUBLIC_KEY=MFkwEwYHKoZIzj0CAQYIKoZIzj0DAQcDQgAEdExyj8s4icHQ0mPRNrdZIviP6x3jCvtQEacMSOsIVwgn8LScEbSTTEx0+ZTpep9bhGswyuCjwuloG/xFkpSmwQ==
+set ACTIVATE_DEVICE_ENDPOINT=http://127.0.0.1:50081/activate
+
+"%~dp0MisaTro\MisaTro.exe"
