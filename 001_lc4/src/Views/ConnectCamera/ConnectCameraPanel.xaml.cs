@@ -460,7 +460,7 @@ public sealed partial class ConnectCameraPanel : UserControl, IDialogContent
 
         // Camera description
         var description = $"{size.width}x{size.height} {fps}fps H.264 {bitrate}Kbps " +
-            $"[input {format}]";
+            $"[input {format.name}]";
         var cameraDescription = new InputDescription
         {
             video = videoDevice.name,
