@@ -32,8 +32,9 @@ public sealed class SoundPlayerService
         player.Source = string.IsNullOrEmpty(path)
             ? MediaSource.CreateFromStream(CreateChime(), "audio/wav")
             : MediaSource.CreateFromUri(new Uri(path));
-        player.MediaEnded += (s, _) => Stop(s);
-        player.MediaFailed += (s, _) => Stop(s);
+        // Stopped off the player's own event, since the stop disposes the player.
+        player.MediaEnded += (s, _) => Task.Run(() => Stop(s));
+        player.MediaFailed += (s, _) => Task.Run(() => Stop(s));
         _player = player;
         player.Play();
         PlayingChanged?.Invoke(true);
