@@ -21,6 +21,13 @@ public static class ConnectCameraDialog
 
     public static async Task<(bool Result, Camera? Camera)> ShowAddCameraAsync(XamlRoot? xamlRoot = null)
     {
+        // The panel needs a device to add to; none is there when signing in to the box failed.
+        if (App.Devices.Count == 0)
+        {
+            Popup.ShowError(Resources.GetString("OperationCouldNotBeCompleted"), null, xamlRoot);
+            return (false, null);
+        }
+
         // A snapshot of App.Devices is taken when the dialog opens, in add mode.
         var popup = new ConnectCameraPanel(App.Devices.ToArray(), true);
         var result = await Dialog.ShowDialogAsync(Resources.GetString("ConnectToCamera"), Resources.GetString("Connect"), Resources.GetString("Cancel"), popup, xamlRoot);
