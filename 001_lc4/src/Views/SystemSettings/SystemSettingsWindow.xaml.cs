@@ -46,6 +46,13 @@ public sealed partial class SystemSettingsWindow : PlacementStoreWindow
         this.AppWindow.SetIcon(Path.Combine(AppContext.BaseDirectory, "Assets", "app.ico"));
 
         this.AppWindow.Changed += this.AppWindow_Changed;
+        // Alt+F4 and the system close go through the same unsaved-changes check as the close button.
+        this.AppWindow.Closing += (_, e) =>
+        {
+            if (_forceClose) return;
+            e.Cancel = true;
+            _ = TryCloseAsync();
+        };
         this.Closed += this.SystemSettingsWindow_Closed;
 
         // Select the first NavigationViewItem by default
