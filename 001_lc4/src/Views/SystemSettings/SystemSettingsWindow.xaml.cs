@@ -47,7 +47,7 @@ public sealed partial class SystemSettingsWindow : PlacementStoreWindow
 
         this.AppWindow.Changed += this.AppWindow_Changed;
         // Alt+F4 and the system close go through the same unsaved-changes check as the close button.
-        this.AppWindow.Closing += (_, e) =>
+        this.AppWindow.Closing += (sender, e) =>
         {
             if (_forceClose) return;
             e.Cancel = true;
