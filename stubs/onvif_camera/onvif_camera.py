@@ -7,6 +7,7 @@ Two profiles: "main" (1920x1080 H264 + AAC, with PTZ) and "sub" (640x360 H264).
 Usage: onvif_camera.py HTTP_PORT DISCOVERY_PORT USER PASS [NAME]"""
 import base64, hashlib, socket, sys, threading, uuid
 import xml.etree.ElementTree as ET
+import ptz
 from http.server import BaseHTTPRequestHandler, ThreadingHTTPServer
 
 HTTP_PORT, DISC_PORT, USER, PASS = int(sys.argv[1]), int(sys.argv[2]), sys.argv[3], sys.argv[4]
@@ -85,6 +86,8 @@ class Handler(BaseHTTPRequestHandler):
                 f'<tt:PTZ><tt:XAddr>{BASE}/onvif/ptz_service</tt:XAddr></tt:PTZ></tds:Capabilities></tds:GetCapabilitiesResponse>'))
         if not authorized(root):
             return self.send(400, fault("Sender not authorized"))
+        if op in ptz.OPS and (body := ptz.handle(op, call)) is not None:
+            return self.send(200, envelope(body))
         token = call.findtext("{http://www.onvif.org/ver10/media/wsdl}ProfileToken", "")
         if op == "GetProfiles":
             return self.send(200, envelope("<trt:GetProfilesResponse>" + "".join(profile_xml(*p) for p in PROFILES) + "</trt:GetProfilesResponse>"))
