@@ -459,6 +459,12 @@ public class MisaTro : IDisposable
             _getDeviceInfoCommandHandler.Config = _config;
         }
 
+        // 置き換えた設定のタイマーが後から発火してカメラを止めないように止める
+        if (reboot_request || update_auto_reconnect)
+        {
+            current.StopAutoReconnectTimer();
+        }
+
         if (reboot_request)
         {
             Log.Info("Need to restart dorvovik!");
@@ -475,7 +481,12 @@ public class MisaTro : IDisposable
         bool reboot_detect_server = false;
         bool reboot_dorvovik = false;
 
-        if (_config.recording_storage != config.recording_storage)
+        if (config.recording_storage != null)
+        {
+            config.recording_storage.mount_root_path = _config.recording_storage?.mount_root_path
+                ?? Environment.GetEnvironmentVariable("MOUNT_ROOT_PATH");
+        }
+        if (JsonSerializer.Serialize(_config.recording_storage) != JsonSerializer.Serialize(config.recording_storage))
         {
             _config.recording_storage = config.recording_storage;
             reboot_dorvovik = true;

@@ -136,6 +136,8 @@ namespace MisaTro.Models
         /// The previous timer is always disposed, so at most one is pending. The handler receives
         /// this CapInfo and its camera number.
         /// </summary>
+        public void StopAutoReconnectTimer() => _autoReconnectTimer?.Dispose();
+
         public void UpdateAutoReconnectTimer(EventHandler<int> handler)
         {
             _autoReconnectTimer?.Dispose();
