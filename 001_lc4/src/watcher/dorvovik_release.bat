@@ -14,10 +14,11 @@ set LOCALDB_FILEPATH=%DATA_DIR%\dorvovik\local.db
 set MOUNT_ROOT_PATH=%DATA_DIR%\recordings
 set AICAMERA_CONFIG_FILE_DIR=%DATA_DIR%\aiconfig
 set LICENSE_FILE_PATH=%DATA_DIR%\license\license.json
-rem The licence server's verifying key (X.509 SubjectPublicKeyInfo, base64), its activation endpoint and
+rem The licence server's verifying key (X.509 SubjectPublicKeyInfo, base64; the licence server's own, not held
+rem here, so until it is set every licence file fails its check), its activation endpoint and
 rem the device register endpoint, on this machine (stubs/license_server, which refuses every activation,
 rem and stubs/register_server).
-set LICENSE_PUBLIC_KEY=MFkwEwYHKoZIzj0CAQYIKoZIzj0DAQcDQgAEdExyj8s4icHQ0mPRNrdZIviP6x3jCvtQEacMSOsIVwgn8LScEbSTTEx0+ZTpep9bhGswyuCjwuloG/xFkpSmwQ==
+set LICENSE_PUBLIC_KEY=LICENSE-SERVER-PUBLIC-KEY
 set ACTIVATE_DEVICE_ENDPOINT=http://127.0.0.1:50081/activate
 set REGISTER_DEVICE_ENDPOINT=http://127.0.0.1:50082/register
 
