@@ -143,8 +143,8 @@ namespace dorvovik
             };
             _liveStreamCommandHandler.OnRecvRecordingCommand += LliveStreamCommandHandler_OnRecvRecordingCommand;
 
-            // Receives null when no recording storage is configured.
-            _uploadContentCommandHandler = new UploadContentCommandHandler(StorageInfo?.path);
+            // Receives null when no recording storage is available.
+            _uploadContentCommandHandler = new UploadContentCommandHandler(_recorder?.RecordingStorageRootPath);
 
             var dispatcher = new RpcCommandDispatcher();
             dispatcher.Register<LiveStreamCommand>( _liveStreamCommandHandler );
@@ -168,12 +168,16 @@ namespace dorvovik
                 await StartAsync();
 
                 // Sign-in is attempted on each pass until it succeeds. A BoxSignInException is
-                // logged and the pass continues without RPC.
-                if( this.IsEnableTelteVan && !EllefenSignInManager.IsSignedIn)
+                // logged and the pass continues without RPC. Stop disposed the previous pass's
+                // receiver and handlers, so they are built again on every signed-in pass.
+                if( this.IsEnableTelteVan)
                 {
                     try
                     {
-                        await EllefenSignInManager.SignInAsync(this.BoxId, this.CameraNo);
+                        if (!EllefenSignInManager.IsSignedIn)
+                        {
+                            await EllefenSignInManager.SignInAsync(this.BoxId, this.CameraNo);
+                        }
                         StartRpcReceiver();
                     }
                     catch (BoxSignInException ex)

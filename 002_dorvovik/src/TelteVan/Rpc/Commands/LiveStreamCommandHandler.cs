@@ -52,7 +52,7 @@ public class LiveStreamCommandHandler : IRpcCommandHandler<LiveStreamCommand>, I
     /// </summary>
     private long _lastUploadStartTicks = long.MinValue / 2;  // Timestamp of last upload start
     private int _uploading = 0;    // 0=idle, 1=uploading
-    private readonly AmazonS3Client _s3Client = new AmazonS3Client();
+    private readonly AmazonS3Client _s3Client = new AmazonS3Client(EllefenSignInManager.Credentials, EllefenSignInManager.Region);
 
     private System.Threading.Timer? _stopTimer;
     private readonly object _timerLock = new();
@@ -121,7 +121,7 @@ public class LiveStreamCommandHandler : IRpcCommandHandler<LiveStreamCommand>, I
 
     public Task HandleAsync(LiveStreamCommand command)
     {
-        // Commands other than "start" and "stop" are ignored.
+        // Commands other than "start", "stop", "start_rec" and "stop_rec" are ignored.
         if (command.parameters.command == "start")
         {
             Log.Info($"Recv LiveStreamCommand start (streaming_sec={command.parameters.streaming_sec})");
@@ -135,6 +135,11 @@ public class LiveStreamCommandHandler : IRpcCommandHandler<LiveStreamCommand>, I
             Log.Info("Recv LiveStreamCommand stop");
             _enabled = false;
             StopTimer();
+        }
+        else if (command.parameters.command == "start_rec" || command.parameters.command == "stop_rec")
+        {
+            Log.Info($"Recv LiveStreamCommand {command.parameters.command}");
+            OnRecvRecordingCommand?.Invoke(this, command.parameters.command == "start_rec");
         }
 
         return Task.CompletedTask;
