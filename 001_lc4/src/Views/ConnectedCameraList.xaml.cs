@@ -50,7 +50,7 @@ namespace lc4.Views
             // maximize and close buttons.
             Presenter?.SetBorderAndTitleBar(true, false);
 
-            AppWindow.SetIcon("Assets/app.ico");
+            AppWindow.SetIcon(Path.Combine(AppContext.BaseDirectory, "Assets", "app.ico"));
 
             AppWindow.Changed += AppWindow_Changed;
             Closed += ConnectedCameraList_Closed;

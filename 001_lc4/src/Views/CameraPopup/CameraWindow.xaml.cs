@@ -102,7 +102,7 @@ public sealed partial class CameraWindow : PlacementStoreWindow
         ExtendsContentIntoTitleBar = true;
         SetTitleBar(TitleBar);
         Presenter?.SetBorderAndTitleBar(true, false);
-        AppWindow.SetIcon("Assets/app.ico");
+        AppWindow.SetIcon(Path.Combine(AppContext.BaseDirectory, "Assets", "app.ico"));
         Title = camera.name;
         TitleText.Text = camera.name;
 

@@ -164,8 +164,8 @@ public sealed partial class LivePanel : global::Microsoft.UI.Xaml.Controls.UserC
     private void TryConnect()
     {
         // Called from both Loaded and Attach, so a camera attached before load connects once the
-        // control appears.
-        if (_camera == null || !this.IsLoaded)
+        // control appears. A panel hidden behind playback stays disconnected until shown again.
+        if (_camera == null || !this.IsLoaded || Visibility != Visibility.Visible)
             return;
 
         if (string.IsNullOrEmpty(_camera.input_video_command))
