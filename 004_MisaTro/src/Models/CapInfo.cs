@@ -132,12 +132,12 @@ namespace MisaTro.Models
                 || type == typeof(Guid);
         }
         private OneShotTimer? _autoReconnectTimer;          // 自動再接続までのタイマー
+        public void StopAutoReconnectTimer() => _autoReconnectTimer?.Dispose();
+
         /// <summary>
         /// The previous timer is always disposed, so at most one is pending. The handler receives
         /// this CapInfo and its camera number.
         /// </summary>
-        public void StopAutoReconnectTimer() => _autoReconnectTimer?.Dispose();
-
         public void UpdateAutoReconnectTimer(EventHandler<int> handler)
         {
             _autoReconnectTimer?.Dispose();
