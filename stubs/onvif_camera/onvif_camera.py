@@ -2,8 +2,8 @@
 """Stands in for an ONVIF IP camera on 127.0.0.1. It answers a WS-Discovery Probe (UDP,
 DISCOVERY_PORT) with a ProbeMatch that points at its device service, and serves the SOAP calls
 a client makes to read it: GetCapabilities (no login), GetProfiles, GetStreamUri,
-GetSnapshotUri (WS-Security UsernameToken with password digest, checked against USER/PASS).
-Two profiles: "main" (1920x1080 H264 + AAC, with PTZ) and "sub" (640x360 H264).
+GetSnapshotUri and the PTZ service of ptz.py (WS-Security UsernameToken with password digest,
+checked against USER/PASS). Two profiles: "main" (1920x1080 H264 + AAC, with PTZ) and "sub" (640x360 H264).
 Usage: onvif_camera.py HTTP_PORT DISCOVERY_PORT USER PASS [NAME]"""
 import base64, hashlib, socket, sys, threading, uuid
 import xml.etree.ElementTree as ET
