@@ -425,12 +425,6 @@ public class ExtCommunicationServer : IDisposable
     public static void SendResponse(HttpListenerContext context, string contentType = "", byte[]? body = null, Dictionary<string, string>? headers = null)
     {
         context.Response.StatusCode = 200;
-        if (body != null)
-        {
-            context.Response.ContentType = contentType;
-            context.Response.ContentLength64 = body.Length;
-            context.Response.OutputStream.Write(body, 0, body.Length);
-        }
         context.Response.AddHeader("Access-Control-Allow-Origin", "*");
         context.Response.AddHeader("Access-Control-Allow-Methods", "*");
         context.Response.AddHeader("Access-Control-Allow-Headers", "*");
@@ -441,6 +435,12 @@ public class ExtCommunicationServer : IDisposable
             {
                 context.Response.AddHeader(header.Key, header.Value);
             }
+        }
+        if (body != null)
+        {
+            context.Response.ContentType = contentType;
+            context.Response.ContentLength64 = body.Length;
+            context.Response.OutputStream.Write(body, 0, body.Length);
         }
         context.Response.Close();
     }
