@@ -15,6 +15,7 @@ using Ellefen.Key;
 using Xunit;
 using D = dorvovik::dorvovik;
 using dorvovik::dorvovik.TelteVan;
+using BoxSignIn = dorvovik::MisaTro.TelteVan.BoxSignIn;
 using dorvovik::dorvovik.TelteVan.Rpc;
 using dorvovik::dorvovik.TelteVan.Rpc.Commands;
 using static dorvovik::dorvovik.LocalDB.LocalDBContext;

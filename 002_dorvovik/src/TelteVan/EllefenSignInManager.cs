@@ -3,6 +3,7 @@ using System.Runtime.InteropServices;
 using System.Threading.Tasks;
 using Amazon;
 using Ellefen.Key;
+using MisaTro.TelteVan;
 
 namespace dorvovik.TelteVan;
 
