@@ -145,8 +145,7 @@ namespace lc4
             // quit gracefully
             AppDomain.CurrentDomain.ProcessExit += CurrentDomain_ProcessExit;
 
-            // 302 を受けたセッションは同じ資格情報でログインし直す
-            ServerSessionManager.SessionExpired += boxId => _ = ReLoginAsync(boxId);
+            ServerSessionManager.SessionExpired += boxId => { };
 
             LogLevelSwitch.MinimumLevel = LogEventLevel.Information;
 
@@ -367,7 +366,7 @@ namespace lc4
         {
             return
             [
-                InitializeRegisteredDeviceAsync($"http://127.0.0.1:{_apiServer!.AppPort}", OSPlatform.Windows, DeviceUser, DevicePassword),
+                InitializeRegisteredDeviceAsync($"http://127.0.0.1:{_apiServer!.AppPort}", OSPlatform.Windows, "cap", "cap"),
             ];
         }
         private void ClearRegisteredDevices()
@@ -384,23 +383,6 @@ namespace lc4
         {
             Devices.Add(device);
             await LoadCamerasAsync(device);
-        }
-
-        private const string DeviceUser = "cap";
-        private const string DevicePassword = "cap";
-
-        private static async Task ReLoginAsync(string boxId)
-        {
-            try
-            {
-                var session = ServerSessionManager.Get(boxId);
-                if (session != null)
-                    await session.LoginAsync(DeviceUser, DevicePassword);
-            }
-            catch (Exception ex)
-            {
-                Log.Error(ex, "Re-login failed. BoxId={BoxId}", boxId);
-            }
         }
 
         /// <summary>The local box's licence as last read (shown by MainWindow and About).</summary>
@@ -529,69 +511,61 @@ namespace lc4
         {
             // Only entry_event is handled. A null payload or an unknown camera ends the handler
             // without a popup or notification.
-            try
+            if (args.EventType == "entry_event")
             {
-                if (args.EventType == "entry_event")
+                var ee = args.GetPayload<EntryEvent>();
+                if (ee == null)
+                    return;
+
+                var device = args.Device;
+                var evt = await EllefenApiClient.GetAIEventAsync(device, ee.event_id);
+                Log.Information($"Recv entry_event BoxId={device.BoxId} CameraNo={evt.camera_no}");
+
+                var camera = GetCamera(device.BoxId, evt.camera_no);
+                if (camera != null)
                 {
-                    var ee = args.GetPayload<EntryEvent>();
-                    if (ee == null)
-                        return;
+                    evt.Camera = camera;
 
-                    var device = args.Device;
-                    var evt = await EllefenApiClient.GetAIEventAsync(device, ee.event_id);
-                    Log.Information($"Recv entry_event BoxId={device.BoxId} CameraNo={evt.camera_no}");
-
-                    var camera = GetCamera(device.BoxId, evt.camera_no);
-                    if (camera != null)
+                    if (camera.event_popup)
                     {
-                        evt.Camera = camera;
+                        var win = CameraWindow.Open(camera);
+                        win?.StartAlertBlink(evt, 15);
+                    }
 
-                        if (camera.event_popup)
+                    if (camera.event_app_notify)
+                    {
+                        var imageBytes = await EllefenApiClient.GetContentAsync(camera, evt.image_path);
+
+                        // Snapshots are cached under the SHA-256 of their bytes: 32 hash bytes
+                        // become 64 hex characters, plus ".jpg". An identical image is written
+                        // only once and reuses the existing file.
+                        var sha = Convert.ToHexString(SHA256.HashData(imageBytes)) + ".jpg";
+                        var cachePath = Path.Combine(TempFolderPath, sha);
+                        if (!File.Exists(cachePath))
                         {
-                            var win = CameraWindow.Open(camera);
-                            win?.StartAlertBlink(evt, 15);
+                            File.WriteAllBytes(cachePath, imageBytes);
                         }
 
-                        if (camera.event_app_notify)
-                        {
-                            var imageBytes = await EllefenApiClient.GetContentAsync(camera, evt.image_path);
+                        // event_time is in Unix seconds. The "f" format gives the full date with a
+                        // short time in the UI culture.
+                        var info = DateTimeOffset.FromUnixTimeSeconds(evt.event_time).LocalDateTime;
+                        var featureStr = info.ToString("f", CurrentUILanguage.Culture);
 
-                            // Snapshots are cached under the SHA-256 of their bytes: 32 hash bytes
-                            // become 64 hex characters, plus ".jpg". An identical image is written
-                            // only once and reuses the existing file.
-                            var sha = Convert.ToHexString(SHA256.HashData(imageBytes)) + ".jpg";
-                            var cachePath = Path.Combine(TempFolderPath, sha);
-                            if (!File.Exists(cachePath))
-                            {
-                                File.WriteAllBytes(cachePath, imageBytes);
-                            }
-
-                            // event_time is in Unix seconds. The "f" format gives the full date with a
-                            // short time in the UI culture.
-                            var info = DateTimeOffset.FromUnixTimeSeconds(evt.event_time).LocalDateTime;
-                            var featureStr = info.ToString("f", CurrentUILanguage.Culture);
-
-                            // The "action", "event" and "device_id" keys are the ones
-                            // NotificationManager_NotificationInvoked reads back. Renaming one here
-                            // breaks opening the event on click.
-                            var notification = new AppNotificationBuilder()
-                                .AddArgument("action", "openEvent")
-                                .AddArgument("event", JsonSerializer.Serialize(evt))
-                                .AddArgument("device_id", device.BoxId)
-                                .AddText(Services.Resources.GetString("Detected"))
-                                .AddText($"{camera.Device.Name} {camera.name}")
-                                .AddText(featureStr)
-                                .SetHeroImage(new Uri(cachePath))
-                                .BuildNotification();
-                            AppNotificationManager.Default.Show(notification);
-                        }
+                        // The "action", "event" and "device_id" keys are the ones
+                        // NotificationManager_NotificationInvoked reads back. Renaming one here
+                        // breaks opening the event on click.
+                        var notification = new AppNotificationBuilder()
+                            .AddArgument("action", "openEvent")
+                            .AddArgument("event", JsonSerializer.Serialize(evt))
+                            .AddArgument("device_id", device.BoxId)
+                            .AddText(Services.Resources.GetString("Detected"))
+                            .AddText($"{camera.Device.Name} {camera.name}")
+                            .AddText(featureStr)
+                            .SetHeroImage(new Uri(cachePath))
+                            .BuildNotification();
+                        AppNotificationManager.Default.Show(notification);
                     }
                 }
-            }
-            catch (Exception ex)
-            {
-                // A failed fetch or toast must not end the app (this is an async void handler).
-                Log.Error(ex, "OnRecvApiServerNotifyEvent failed.");
             }
         }
 

@@ -10,7 +10,6 @@ namespace lc4.Models
         public Smb? smb { get; set; }
         public ExtDrive? ext_drive { get; set; }
         public int storage_limit_mb { get; set; } = 0;
-        public string? mount_root_path { get; set; }
     }
 
     public class Smb

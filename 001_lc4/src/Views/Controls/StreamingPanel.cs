@@ -687,9 +687,8 @@ public sealed class StreamingPanel : Grid, IDisposable
         }
         catch (Exception ex)
         {
-            // The frame is skipped and the stream goes on, so this is no connection error: its
-            // overlay would stay over the frames that follow.
             Log.Error(ex, "StreamingPanel.DecodeAndQueueBitmapAsync failed.");
+            RaiseConnectionError(ex);
         }
     }
 
