@@ -55,6 +55,7 @@ namespace dorvovik
         private Segment? _segment;
         private bool _discontinuity = true;
         private System.Threading.Timer? _stopTimer;
+        private DateTime _stopAt;
         private Task _pending = Task.CompletedTask;
 
         // From the stream: the last PAT and PMT packets, the PMT pid, the video pid and codec.
@@ -89,7 +90,8 @@ namespace dorvovik
 
         /// <summary>
         /// Starts recording, or keeps it going; durationSec &gt; 0 stops it after that many
-        /// seconds, 0 records until StopRecording.
+        /// seconds, 0 records until StopRecording. A timed start neither ends a recording that
+        /// runs until stopped nor shortens a longer one.
         /// </summary>
         public void StartRecording(int durationSec)
         {
@@ -99,15 +101,21 @@ namespace dorvovik
                 {
                     throw new InvalidOperationException("Recording storage is not available!");
                 }
+                var stopAt = DateTime.UtcNow.AddSeconds(durationSec);
+                bool extend = durationSec <= 0 || !IsRecording || (_stopTimer != null && stopAt > _stopAt);
                 if (!IsRecording)
                 {
                     IsRecording = true;
                     _discontinuity = true;
                 }
-                _stopTimer?.Dispose();
-                _stopTimer = durationSec > 0
-                    ? new System.Threading.Timer(_ => StopRecording(), null, durationSec * 1000L, Timeout.Infinite)
-                    : null;
+                if (extend)
+                {
+                    _stopTimer?.Dispose();
+                    _stopAt = stopAt;
+                    _stopTimer = durationSec > 0
+                        ? new System.Threading.Timer(_ => StopRecording(), null, durationSec * 1000L, Timeout.Infinite)
+                        : null;
+                }
                 Log.Info($"Start recording (duration_sec={durationSec})");
             }
         }

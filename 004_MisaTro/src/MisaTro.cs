@@ -29,6 +29,8 @@ public class MisaTro : IDisposable
     private RpcReceiver? _rpcReceiver;
     private GetDeviceInfoCommandHandler? _getDeviceInfoCommandHandler;
     private Config _config = new Config();
+    // KillCap と CheckCapProcesses を排他し、再起動したプロセスの ID を上書きしないようにする
+    private readonly object _capProcessLock = new();
     private ExtCommunicationServer _extServer = new ExtCommunicationServer();
 
     // Init時にセットが必要
@@ -129,6 +131,7 @@ public class MisaTro : IDisposable
 
     private void KillCap(CapInfo capInfo)
     {
+        lock (_capProcessLock)
         try
         {
             if(capInfo.ProcessId != -1)
@@ -156,6 +159,7 @@ public class MisaTro : IDisposable
 
     private void CheckCapProcesses()
     {
+        lock (_capProcessLock)
         for(var i=0; i<_config.cap.Count; ++i)
         {
             try

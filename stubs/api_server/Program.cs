@@ -175,12 +175,13 @@ public static class ApiServerHost
         static object ToAIEvent(LocalDBContext.AiDetectionEvent e)
             => new { event_id = e.EventId, camera_no = e.CameraNo, event_time = e.EventTime, image_path = e.ImagePath, parameters = e.Parameters };
 
-        // Segments that overlap [start, start + duration)
+        // Segments that overlap [start, start + duration]; times are whole seconds, so a segment
+        // shorter than a second may start and end at the group's end.
         async Task<List<LocalDBContext.MovieInfo>> SegmentsAsync(int no, long start, long duration)
         {
             using var db = new LocalDBContext(dbPath);
             return await db.MovieInfos
-                .Where(m => m.CameraNo == no && m.StartTime < start + duration && m.EndTime > start)
+                .Where(m => m.CameraNo == no && m.StartTime <= start + duration && m.EndTime >= start)
                 .OrderBy(m => m.StartTime)
                 .ToListAsync();
         }

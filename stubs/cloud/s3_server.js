@@ -2,7 +2,8 @@
 // Stands in for Amazon S3: s3rver (npm) on 127.0.0.1, reached path-style, keys S3RVER/S3RVER, with
 // the given buckets made at start. s3rver keeps an aws-chunked body (the SDK's streaming
 // signature, "<hex size>;chunk-signature=...\r\n<data>\r\n" ... "0;...") as it came, so PutObject
-// bodies are decoded to their data here, as S3 does. Usage: s3_server.js PORT DIRECTORY BUCKET...
+// bodies and the parts of a multipart upload are decoded to their data here, as S3 does.
+// Usage: s3_server.js PORT DIRECTORY BUCKET...
 'use strict';
 const { Transform } = require('stream');
 const S3rver = require('s3rver');
@@ -46,5 +47,11 @@ app.store.putObject = (object) => {
     else delete object.metadata['content-encoding'];
   }
   return putObject(object);
+};
+const putPart = app.store.putPart.bind(app.store);
+app.store.putPart = (bucket, uploadId, partNumber, content) => {
+  const chunked = String(content.headers['content-encoding'] || '').includes('aws-chunked')
+    || String(content.headers['x-amz-content-sha256'] || '').startsWith('STREAMING-');
+  return putPart(bucket, uploadId, partNumber, chunked ? content.pipe(decodeChunks()) : content);
 };
 app.run();

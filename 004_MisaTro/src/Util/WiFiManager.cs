@@ -205,7 +205,7 @@ internal class WiFiManager
         var parts = line.Split(':');
         string device = parts[0];
         string state = parts[2];
-        string ssid = parts[3];
+        string ssid = string.Join(":", parts[3..]).Replace("\\:", ":");
 
         if (state != "connected")
             return (false, null, null);
