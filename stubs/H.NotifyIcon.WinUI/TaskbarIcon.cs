@@ -20,13 +20,10 @@ public partial class TaskbarIcon : Control, IDisposable
         nameof(LeftClickCommand), typeof(ICommand), typeof(TaskbarIcon), new PropertyMetadata(null));
     public static readonly DependencyProperty DoubleClickCommandProperty = DependencyProperty.Register(
         nameof(DoubleClickCommand), typeof(ICommand), typeof(TaskbarIcon), new PropertyMetadata(null));
-    public static readonly DependencyProperty ToolTipTextProperty = DependencyProperty.Register(
-        nameof(ToolTipText), typeof(string), typeof(TaskbarIcon), new PropertyMetadata(""));
 
     public ImageSource? IconSource { get => (ImageSource?)GetValue(IconSourceProperty); set => SetValue(IconSourceProperty, value); }
     public ICommand? LeftClickCommand { get => (ICommand?)GetValue(LeftClickCommandProperty); set => SetValue(LeftClickCommandProperty, value); }
     public ICommand? DoubleClickCommand { get => (ICommand?)GetValue(DoubleClickCommandProperty); set => SetValue(DoubleClickCommandProperty, value); }
-    public string ToolTipText { get => (string)GetValue(ToolTipTextProperty); set => SetValue(ToolTipTextProperty, value); }
 
     private readonly DispatcherQueue _dispatcherQueue = DispatcherQueue.GetForCurrentThread();
     private TrayIconWithContextMenu? _trayIcon;
@@ -45,7 +42,6 @@ public partial class TaskbarIcon : Control, IDisposable
         if (_trayIcon != null) return;
         _trayIcon = new TrayIconWithContextMenu
         {
-            ToolTip = ToolTipText,
             ContextMenu = BuildContextMenu(),
         };
         UpdateIcon();

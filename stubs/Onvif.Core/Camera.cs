@@ -15,15 +15,13 @@ public class Account(string host, string userName, string password)
 public partial class Camera
 {
     public Account Account { get; }
-    public string DeviceServiceUrl { get; }
     public Media.MediaClient Media { get; }
     /// <summary>PTZ service address, null when the device has none.</summary>
     public string? PtzServiceUrl { get; }
 
-    private Camera(Account account, string deviceUrl, string mediaUrl, string? ptzUrl)
+    private Camera(Account account, string mediaUrl, string? ptzUrl)
     {
         Account = account;
-        DeviceServiceUrl = deviceUrl;
         Media = new Media.MediaClient(account, mediaUrl);
         PtzServiceUrl = ptzUrl;
     }
@@ -38,7 +36,7 @@ public partial class Camera
                 new XElement(Soap.Tds + "GetCapabilities", new XElement(Soap.Tds + "Category", "All"))).GetAwaiter().GetResult();
             string? XAddr(string service) => caps.Descendants(Soap.Tt + service).Elements(Soap.Tt + "XAddr").FirstOrDefault()?.Value;
             var mediaUrl = XAddr("Media") ?? throw new InvalidOperationException("The device has no media service!");
-            return new Camera(account, deviceUrl, mediaUrl, XAddr("PTZ"));
+            return new Camera(account, mediaUrl, XAddr("PTZ"));
         }
         catch (Exception e)
         {

@@ -32,7 +32,7 @@ function take(q, max, visibility) {
 const actions = {
   SendMessage(req) {
     const q = queue(req.QueueUrl);
-    const m = { id: crypto.randomUUID(), body: String(req.MessageBody), invisibleUntil: Date.now() + (req.DelaySeconds || 0) * 1000 };
+    const m = { id: crypto.randomUUID(), body: String(req.MessageBody), invisibleUntil: Date.now() };
     q.messages.push(m);
     for (const w of q.waiters) w();
     return { MessageId: m.id, MD5OfMessageBody: md5(m.body) };

@@ -1,12 +1,12 @@
 """PTZ service of the ONVIF camera stand-in (onvif_camera.py imports it): ContinuousMove,
-AbsoluteMove, RelativeMove, Stop and GetStatus on the "main" profile, which move a simulated head
+AbsoluteMove, RelativeMove and Stop on the "main" profile, which move a simulated head
 (pan and tilt -1..1, zoom 0..1; a continuous move runs at its velocity per second until Stop or
 its Timeout)."""
 import re, threading, time
 
 TPTZ = "http://www.onvif.org/ver20/ptz/wsdl"
 TT = "http://www.onvif.org/ver10/schema"
-OPS = {"ContinuousMove", "AbsoluteMove", "RelativeMove", "Stop", "GetStatus"}
+OPS = {"ContinuousMove", "AbsoluteMove", "RelativeMove", "Stop"}
 LIMITS = [(-1.0, 1.0), (-1.0, 1.0), (0.0, 1.0)]
 _lock = threading.Lock()
 _pos = [0.0, 0.0, 0.0]
@@ -54,11 +54,5 @@ def handle(op, call):
                     _pos[i] = min(max(p, LIMITS[i][0]), LIMITS[i][1])
         elif op == "Stop":
             _until = 0.0
-        elif op == "GetStatus":
-            moving = "MOVING" if time.monotonic() < _until else "IDLE"
-            return (f'<tptz:GetStatusResponse xmlns:tptz="{TPTZ}"><tptz:PTZStatus><tt:Position>'
-                    f'<tt:PanTilt x="{_pos[0]:.4f}" y="{_pos[1]:.4f}"/><tt:Zoom x="{_pos[2]:.4f}"/></tt:Position>'
-                    f'<tt:MoveStatus><tt:PanTilt>{moving}</tt:PanTilt><tt:Zoom>{moving}</tt:Zoom></tt:MoveStatus>'
-                    '</tptz:PTZStatus></tptz:GetStatusResponse>')
         print(f"PTZ {op}: pan={_pos[0]:.3f} tilt={_pos[1]:.3f} zoom={_pos[2]:.3f}", flush=True)
     return f'<tptz:{op}Response xmlns:tptz="{TPTZ}"/>'

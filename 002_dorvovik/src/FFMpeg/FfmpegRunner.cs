@@ -10,7 +10,7 @@ namespace dorvovik.FFMpeg
     /// </summary>
     public static class FfmpegRunner
     {
-        public static Process Start(string arguments, bool redirectStdin = false)
+        public static Process Start(string arguments)
         {
             var psi = new ProcessStartInfo
             {
@@ -18,7 +18,6 @@ namespace dorvovik.FFMpeg
                 Arguments = arguments,
                 UseShellExecute = false,
                 CreateNoWindow = true,
-                RedirectStandardInput = redirectStdin,
                 RedirectStandardOutput = true,
                 RedirectStandardError = true,
             };

@@ -5,8 +5,8 @@ using System.Globalization;
 namespace dorvovik.FFMpeg
 {
     /// <summary>
-    /// ffmpeg that yields only JPEG frames (MJPEG on stdout) of the first video stream at Fps.
-    /// With an empty InputVideoCommand it reads MPEG-TS from stdin, fed through AddTsPacket.
+    /// ffmpeg that yields only JPEG frames (MJPEG on stdout) of the first video stream at Fps,
+    /// read from InputVideoCommand.
     /// </summary>
     public class FrameGrabber : IDisposable
     {
@@ -25,11 +25,9 @@ namespace dorvovik.FFMpeg
             _cts = new CancellationTokenSource();
             var ct = _cts.Token;
 
-            bool feed = string.IsNullOrWhiteSpace(InputVideoCommand);
-            string input = feed ? "-f mpegts -i pipe:0" : "-nostdin " + InputVideoCommand;
             string fps = Fps.ToString(CultureInfo.InvariantCulture);
             _process = FfmpegRunner.Start(
-                $"-hide_banner -loglevel error {input} -map 0:v:0 -vf fps={fps} -c:v mjpeg -q:v 5 -f mjpeg pipe:1", feed);
+                $"-hide_banner -loglevel error -nostdin {InputVideoCommand} -map 0:v:0 -vf fps={fps} -c:v mjpeg -q:v 5 -f mjpeg pipe:1");
 
             var stdout = _process.StandardOutput.BaseStream;
             _ = Task.Run(async () =>
@@ -44,20 +42,10 @@ namespace dorvovik.FFMpeg
         }
 
         /// <summary>
-        /// Feeds MPEG-TS packets to the ffmpeg started without an input command.
+        /// DORVOVIK hands TS packets here only while Video2MpegTs runs, when no FrameGrabber
+        /// exists; FrameGrabber reads its own input.
         /// </summary>
-        public void AddTsPacket(byte[] packet)
-        {
-            try
-            {
-                var process = _process;
-                if (process != null && process.StartInfo.RedirectStandardInput)
-                {
-                    process.StandardInput.BaseStream.Write(packet);
-                }
-            }
-            catch (Exception ex) { Log.Error(ex); }
-        }
+        public void AddTsPacket(byte[] packet) { }
 
         public void Stop()
         {
