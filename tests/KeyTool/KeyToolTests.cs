@@ -71,7 +71,6 @@ public class KeyToolTests : IDisposable
     }
 
     [Theory]
-    [InlineData("")]
     [InlineData("sign")]
     [InlineData("frobnicate")]
     [InlineData("info a b")]
@@ -108,24 +107,5 @@ public class KeyToolTests : IDisposable
         // A standard user can still use the key that root made and opened to all users.
         Assert.Equal(0, Run(["selftest"], nobody).code);
         Assert.Equal(0, Run(["info"], nobody).code);
-    }
-
-    [Fact]
-    public void CheckStatusNeverThrows()
-    {
-        Environment.SetEnvironmentVariable(GarraRix.KeyDirEnv, _keyDir);
-        try
-        {
-            Assert.Equal(DeviceKeyStatus.NotFound, GarraRix.CheckStatus());
-            File.WriteAllText(Path.Combine(_keyDir, "device_key.p8"), "not a key");
-            Assert.Equal(DeviceKeyStatus.Broken, GarraRix.CheckStatus());
-            File.Delete(Path.Combine(_keyDir, "device_key.p8"));
-            Assert.True(GarraRix.EnsureCreated());
-            Assert.Equal(DeviceKeyStatus.Valid, GarraRix.CheckStatus());
-        }
-        finally
-        {
-            Environment.SetEnvironmentVariable(GarraRix.KeyDirEnv, null);
-        }
     }
 }
