@@ -4,7 +4,6 @@ using System.Diagnostics;
 using System.IO.Compression;
 using System.Net;
 using System.Net.Sockets;
-using System.Reflection;
 using System.Text.Json;
 using Amazon;
 using Amazon.Runtime;
@@ -16,8 +15,6 @@ using Xunit;
 using D = dorvovik::dorvovik;
 using dorvovik::dorvovik.TelteVan;
 using BoxSignIn = dorvovik::MisaTro.TelteVan.BoxSignIn;
-using dorvovik::dorvovik.TelteVan.Rpc;
-using dorvovik::dorvovik.TelteVan.Rpc.Commands;
 using static dorvovik::dorvovik.LocalDB.LocalDBContext;
 
 namespace Tests.Cloud;
@@ -25,6 +22,7 @@ namespace Tests.Cloud;
 // dorvovik (camera 1, ffmpeg test picture, temp storage) run in this process by its own RunAsync, signed in
 // to the sign-in stand-in with a GarraRix key, against s3rver and the SQS stand-in (stubs/cloud). The
 // sign-in manager refuses to run off Windows, so its three values are set here as its SignInAsync sets them.
+// Commands reach it as the cloud sends them: on the SQS queue its receiver polls.
 public sealed class CloudFixture : IAsyncLifetime
 {
     public const string BoxId = "lc4-cloud";
@@ -68,8 +66,6 @@ public sealed class CloudFixture : IAsyncLifetime
         }
     }
 
-    private static FieldInfo Field(Type t, string name) => t.GetField(name, BindingFlags.NonPublic | BindingFlags.Instance)!;
-
     public async Task InitializeAsync()
     {
         Environment.SetEnvironmentVariable(GarraRix.KeyDirEnv, Path.Combine(Dir, "key"));
@@ -98,14 +94,12 @@ public sealed class CloudFixture : IAsyncLifetime
             FrameServerPort = FreePort(), AIFrameServerPort = FreePort(), IsEnableTelteVan = true,
         };
         _run = Task.Run(Box.RunAsync);
-        Until(() => Box.Status == D.DORVOVIK.CameraStatus.Active && Field(typeof(D.DORVOVIK), "_rpcReceiver").GetValue(Box) != null);
+        Until(() => Box.Status == D.DORVOVIK.CameraStatus.Active);
     }
 
-    /// <summary>The dispatcher DORVOVIK registered its handlers in and handed to its receiver.</summary>
-    public RpcCommandDispatcher Dispatcher =>
-        (RpcCommandDispatcher)Field(typeof(RpcReceiver), "_dispatcher").GetValue(Field(typeof(D.DORVOVIK), "_rpcReceiver").GetValue(Box))!;
-
-    public static T Command<T>(string json) => JsonSerializer.Deserialize<T>(json)!;
+    /// <summary>Puts a command on the box's queue as the cloud does, sent ageSec seconds ago.</summary>
+    public Task Send(string action, string parameters, int ageSec = 0) => Sqs.SendMessageAsync(EllefenSignInManager.Session.QueueUrl,
+        $$"""{"action":"{{action}}","request_time":"{{DateTime.UtcNow.AddSeconds(-ageSec):yyyy-MM-ddTHH:mm:ssZ}}","parameters":{{parameters}}}""");
 
     public async Task<byte[]?> GetAsync(string bucket, string key)
     {
@@ -121,9 +115,10 @@ public sealed class CloudFixture : IAsyncLifetime
 
     public async Task DisposeAsync()
     {
-        // As Ctrl+C does: the pass is cancelled, Stop runs, and the loop ends.
-        Field(typeof(D.DORVOVIK), "_exit").SetValue(Box, true);
-        ((CancellationTokenSource)Field(typeof(D.DORVOVIK), "_cancelTokenSource").GetValue(Box)!).Cancel();
+        // Ctrl+C (SIGINT) to this process: RunAsync's handler cancels the pass, Stop runs, and the loop
+        // ends; the handler added here keeps the signal from ending the test run.
+        Console.CancelKeyPress += (_, e) => e.Cancel = true;
+        Process.Start("kill", ["-INT", Environment.ProcessId.ToString()]).WaitForExit();
         if (_run != null) await _run.WaitAsync(TimeSpan.FromSeconds(15));
         foreach (var p in _procs) { p.Kill(true); p.WaitForExit(); }
         Directory.Delete(Dir, true);
@@ -141,8 +136,8 @@ public class CloudTests(CloudFixture f)
     [Fact]
     public async Task LivePutsLatestFrameWithRecordingFlagUntilStreamingSecEnds()
     {
-        await f.Dispatcher.DispatchAsync(CloudFixture.Command<RpcCommand>("""{"action":"live","parameters":{"command":"start_rec"}}"""));
-        await f.Dispatcher.DispatchAsync(CloudFixture.Command<RpcCommand>("""{"action":"live","parameters":{"command":"start","streaming_sec":2,"bucket_name":"frames"}}"""));
+        await f.Send("live", """{"command":"start_rec"}""");
+        await f.Send("live", """{"command":"start","streaming_sec":2,"bucket_name":"frames"}""");
         CloudFixture.Until(() =>
         {
             try { return f.S3.GetObjectMetadataAsync("frames", LiveKey).Result.Metadata["is-recording"] == "1"; }
@@ -155,7 +150,7 @@ public class CloudTests(CloudFixture f)
         await f.S3.DeleteObjectAsync("frames", LiveKey);
         await Task.Delay(1000);
         Assert.Null(await f.GetAsync("frames", LiveKey));
-        await f.Dispatcher.DispatchAsync(CloudFixture.Command<RpcCommand>("""{"action":"live","parameters":{"command":"stop_rec"}}"""));
+        await f.Send("live", """{"command":"stop_rec"}""");
     }
 
     [Theory]
@@ -180,9 +175,8 @@ public class CloudTests(CloudFixture f)
         }
 
         var key = $"q/{kind}.ndjson.gz";
-        await f.Dispatcher.DispatchAsync(CloudFixture.Command<RpcCommand>($$$"""
-            {"action":"query","parameters":{"command":"{{{kind}}}","start_time":{{{t}}},"end_time":{{{t + 3600}}},"result_bucket_name":"results","result_key":"{{{key}}}"}}
-            """));
+        await f.Send("query", $$"""{"command":"{{kind}}","start_time":{{t}},"end_time":{{t + 3600}},"result_bucket_name":"results","result_key":"{{key}}"}""");
+        CloudFixture.Until(() => f.GetAsync("results", key).Result != null);
         using var gz = new GZipStream(new MemoryStream((await f.GetAsync("results", key))!), CompressionMode.Decompress);
         var rows = new StreamReader(gz).ReadToEnd().Split('\n', StringSplitOptions.RemoveEmptyEntries).Select(l => JsonDocument.Parse(l).RootElement);
 
@@ -199,7 +193,7 @@ public class CloudTests(CloudFixture f)
     [Fact]
     public async Task UploadPutsRecordedSegmentAndRefusesPathsOutsideTheRoot()
     {
-        await f.Dispatcher.DispatchAsync(CloudFixture.Command<RpcCommand>("""{"action":"live","parameters":{"command":"start_rec"}}"""));
+        await f.Send("live", """{"command":"start_rec"}""");
         string? segment = null;
         CloudFixture.Until(() =>
         {
@@ -207,25 +201,23 @@ public class CloudTests(CloudFixture f)
             segment = db.MovieInfos.Where(m => m.MoviePath.StartsWith(f.Root)).Select(m => m.MoviePath).FirstOrDefault();
             return segment != null;
         });
-        await f.Dispatcher.DispatchAsync(CloudFixture.Command<RpcCommand>("""{"action":"live","parameters":{"command":"stop_rec"}}"""));
+        await f.Send("live", """{"command":"stop_rec"}""");
 
-        await f.Dispatcher.DispatchAsync(CloudFixture.Command<RpcCommand>($$$"""{"action":"upload","parameters":{"bucket_name":"results","key":"seg.ts","filepath":"{{{segment}}}"}}"""));
-        Assert.Equal(File.ReadAllBytes(segment!), await f.GetAsync("results", "seg.ts"));
-
+        // The refused upload is queued first, so it has been handled once the next one is in.
         var outside = Path.Combine(f.Dir, "mnt", "outside.ts");
         File.WriteAllBytes(outside, [0x47]);
-        await f.Dispatcher.DispatchAsync(CloudFixture.Command<RpcCommand>($$$"""{"action":"upload","parameters":{"bucket_name":"results","key":"outside.ts","filepath":"{{{f.Root}}}/../../{{{Path.GetFileName(outside)}}}"}}"""));
+        await f.Send("upload", $$"""{"bucket_name":"results","key":"outside.ts","filepath":"{{f.Root}}/../../{{Path.GetFileName(outside)}}"}""");
+        await f.Send("upload", $$"""{"bucket_name":"results","key":"seg.ts","filepath":"{{segment}}"}""");
+        CloudFixture.Until(() => f.GetAsync("results", "seg.ts").Result != null);
+        Assert.Equal(File.ReadAllBytes(segment!), await f.GetAsync("results", "seg.ts"));
         Assert.Null(await f.GetAsync("results", "outside.ts"));
     }
 
     [Fact]
-    public async Task ReceiverDispatchesQueuedCommandsAndDropsStaleOnes()
+    public async Task ReceiverDropsStaleCommands()
     {
-        var queue = EllefenSignInManager.Session.QueueUrl;
-        string Upload(string key, DateTime at) =>
-            $$$"""{"action":"upload","request_time":"{{{at:yyyy-MM-ddTHH:mm:ssZ}}}","parameters":{"bucket_name":"results","key":"{{{key}}}","filepath":"live_frame"}}""";
-        await f.Sqs.SendMessageAsync(queue, Upload("sqs-stale.jpg", DateTime.UtcNow.AddSeconds(-301)));
-        await f.Sqs.SendMessageAsync(queue, Upload("sqs-fresh.jpg", DateTime.UtcNow));
+        await f.Send("upload", """{"bucket_name":"results","key":"sqs-stale.jpg","filepath":"live_frame"}""", 301);
+        await f.Send("upload", """{"bucket_name":"results","key":"sqs-fresh.jpg","filepath":"live_frame"}""");
 
         CloudFixture.Until(() => f.GetAsync("results", "sqs-fresh.jpg").Result != null);
         Assert.Equal([0xFF, 0xD8], (await f.GetAsync("results", "sqs-fresh.jpg"))![..2]);
