@@ -151,14 +151,18 @@ public class DorvovikTests(DorvovikFixture f)
             }
         }
 
-        Assert.Equal("ok", DORVOVIKComunicator.SimpleAction(f.PipeName, "start_rec", """{"duration_sec":3}""").response);
+        Assert.Equal("ok", DORVOVIKComunicator.SimpleAction(f.PipeName, "start_rec", """{"duration_sec":4}""").response);
         Assert.Equal("Recording", DORVOVIKComunicator.GetRecStatus(f.PipeName, default).status);
         using (var client = new TcpClient())
         {
             await client.ConnectAsync(IPAddress.Loopback, f.FramePort);
             Assert.Equal(1, (await DorvovikFixture.ReadFrameAsync(client.GetStream())).header[12]);
         }
-        await Task.Delay(4000);
+        // A shorter timed start (an event's) does not cut the running recording short.
+        Assert.Equal("ok", DORVOVIKComunicator.SimpleAction(f.PipeName, "start_rec", """{"duration_sec":1}""").response);
+        await Task.Delay(2000);
+        Assert.Equal("Recording", DORVOVIKComunicator.GetRecStatus(f.PipeName, default).status);
+        await Task.Delay(3000);
         Assert.Equal("Stopped", DORVOVIKComunicator.GetRecStatus(f.PipeName, default).status);
         await Task.Delay(500);
 
