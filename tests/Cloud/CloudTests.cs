@@ -11,6 +11,7 @@ using Amazon.S3;
 using Amazon.S3.Model;
 using Amazon.SQS;
 using Ellefen.Key;
+using Tests.MisaTro;
 using Xunit;
 using D = dorvovik::dorvovik;
 using dorvovik::dorvovik.TelteVan;
@@ -35,36 +36,17 @@ public sealed class CloudFixture : IAsyncLifetime
     private readonly List<Process> _procs = new();
     private Task? _run;
 
-    private static int FreePort()
-    {
-        var l = new TcpListener(IPAddress.Loopback, 0);
-        l.Start();
-        var port = ((IPEndPoint)l.LocalEndpoint).Port;
-        l.Stop();
-        return port;
-    }
-
     private string Serve(string script, params string[] args)
     {
-        var root = new DirectoryInfo(AppContext.BaseDirectory);
-        while (!File.Exists(Path.Combine(root.FullName, "LiveCapture4.slnx"))) root = root.Parent!;
-        var port = FreePort();
-        var psi = new ProcessStartInfo("node") { WorkingDirectory = Path.Combine(root.FullName, "stubs", "cloud") };
+        var port = MisaTroHost.FreePort();
+        var psi = new ProcessStartInfo("node") { WorkingDirectory = Path.Combine(MisaTroHost.Root, "stubs", "cloud") };
         foreach (var a in args.Prepend(script)) psi.ArgumentList.Add(a == "PORT" ? port.ToString() : a);
         _procs.Add(Process.Start(psi)!);
         Until(() => { try { using var c = new TcpClient("127.0.0.1", port); return true; } catch (SocketException) { return false; } });
         return $"http://127.0.0.1:{port}";
     }
 
-    public static void Until(Func<bool> cond, int ms = 20000)
-    {
-        var sw = Stopwatch.StartNew();
-        while (!cond())
-        {
-            if (sw.ElapsedMilliseconds > ms) throw new TimeoutException();
-            Thread.Sleep(100);
-        }
-    }
+    public static void Until(Func<bool> cond) => MisaTroHost.Until(cond, 20000);
 
     public async Task InitializeAsync()
     {
@@ -91,7 +73,7 @@ public sealed class CloudFixture : IAsyncLifetime
             InputVideoType = "rtsp", InputVideoCommand = "-re -f lavfi -i testsrc=size=320x240:rate=10",
             EncodeCommand = "-c:v libx264 -preset ultrafast -g 5 -pix_fmt yuv420p", MovieDurationSec = 1,
             StorageInfo = dorvovik::dorvovik.Models.RecordingStorage.Load("""{"type":"ext_drive","path":"rec","storage_limit_mb":0}"""),
-            FrameServerPort = FreePort(), AIFrameServerPort = FreePort(), IsEnableTelteVan = true,
+            FrameServerPort = MisaTroHost.FreePort(), AIFrameServerPort = MisaTroHost.FreePort(), IsEnableTelteVan = true,
         };
         _run = Task.Run(Box.RunAsync);
         Until(() => Box.Status == D.DORVOVIK.CameraStatus.Active);

@@ -7,6 +7,7 @@ using System.Net.Sockets;
 using System.Text;
 using Microsoft.Data.Sqlite;
 using MisaTro;
+using Tests.MisaTro;
 using Xunit;
 
 namespace Tests.Dorvovik;
@@ -16,19 +17,10 @@ namespace Tests.Dorvovik;
 public sealed class DorvovikFixture : IAsyncLifetime
 {
     public readonly string Dir = Directory.CreateTempSubdirectory("dorvovik").FullName;
-    public readonly int FramePort = FreePort();
+    public readonly int FramePort = MisaTroHost.FreePort();
     public string Db => Path.Combine(Dir, "local.db");
     public string PipeName => _process!.Id.ToString();
     private Process? _process;
-
-    private static int FreePort()
-    {
-        var l = new TcpListener(IPAddress.Loopback, 0);
-        l.Start();
-        var port = ((IPEndPoint)l.LocalEndpoint).Port;
-        l.Stop();
-        return port;
-    }
 
     public async Task InitializeAsync()
     {
@@ -41,7 +33,7 @@ public sealed class DorvovikFixture : IAsyncLifetime
         psi.Environment["LOCALDB_FILEPATH"] = Db;
         psi.Environment["MOUNT_ROOT_PATH"] = Path.Combine(Dir, "mnt");
         psi.Environment["FRAME_SERVER_PORT_BASE"] = (FramePort - 1).ToString();
-        psi.Environment["AI_FRAME_SERVER_PORT_BASE"] = (FreePort() - 1).ToString();
+        psi.Environment["AI_FRAME_SERVER_PORT_BASE"] = (MisaTroHost.FreePort() - 1).ToString();
         psi.Environment["INPUT_VIDEO_TYPE"] = "rtsp";
         psi.Environment["INPUT_VIDEO_COMMAND"] = "-re -f lavfi -i testsrc=size=320x240:rate=10";
         psi.Environment["ENCODE_COMMAND"] = "-c:v libx264 -preset ultrafast -g 5 -pix_fmt yuv420p";
