@@ -1,4 +1,3 @@
-using System.Diagnostics;
 using System.Globalization;
 using System.Text.RegularExpressions;
 
@@ -16,23 +15,7 @@ public static class DShowUtil
     // [dshow @ 0000022]   pixel_format=yuyv422  min s=640x480 fps=5 max s=640x480 fps=30
     private static readonly Regex OptionLine = new(@"(?:vcodec|pixel_format)=(\S+)\s+min s=(\d+)x(\d+) fps=([\d.]+) max s=(\d+)x(\d+) fps=([\d.]+)");
 
-    private static string Run(params string[] args)
-    {
-        var psi = new ProcessStartInfo(FFMpegConfig.ModulePath) { RedirectStandardError = true, UseShellExecute = false, CreateNoWindow = true };
-        foreach (var arg in args) psi.ArgumentList.Add(arg);
-        try
-        {
-            using var p = Process.Start(psi)!;
-            var output = p.StandardError.ReadToEnd();
-            p.WaitForExit();
-            return output;
-        }
-        catch (Exception e)
-        {
-            Log.Error(e);
-            return "";
-        }
-    }
+    private static string Run(params string[] args) => SystemCommand.ReadOutput(FFMpegConfig.ModulePath, true, args);
 
     private static List<string> ListDevices(string kind)
         => DeviceLine.Matches(Run("-hide_banner", "-list_devices", "true", "-f", "dshow", "-i", "dummy"))

@@ -1,4 +1,3 @@
-using System.Diagnostics;
 using System.Globalization;
 using System.Text.RegularExpressions;
 
@@ -30,23 +29,7 @@ public class V4L2Ctl
         public List<Format> format_list { get; set; } = new();
     }
 
-    private static string Run(params string[] args)
-    {
-        var psi = new ProcessStartInfo("v4l2-ctl") { RedirectStandardOutput = true, UseShellExecute = false };
-        foreach (var arg in args) psi.ArgumentList.Add(arg);
-        try
-        {
-            using var p = Process.Start(psi)!;
-            var output = p.StandardOutput.ReadToEnd();
-            p.WaitForExit();
-            return output;
-        }
-        catch (Exception e)
-        {
-            Log.Error(e);
-            return "";
-        }
-    }
+    private static string Run(params string[] args) => SystemCommand.ReadOutput("v4l2-ctl", false, args);
 
     // "[0]: 'MJPG' (Motion-JPEG, compressed)" / "Size: Discrete 1280x720" / "Interval: Discrete 0.033s (30.000 fps)"
     private static readonly Regex FormatLine = new(@"^\[\d+\]: '(.{4})'");
