@@ -55,7 +55,7 @@ namespace dorvovik
         private Segment? _segment;
         private bool _discontinuity = true;
         private System.Threading.Timer? _stopTimer;
-        private DateTime _stopAt;
+        private DateTime _stopAt; // MaxValue while recording until stopped
         private Task _pending = Task.CompletedTask;
 
         // From the stream: the last PAT and PMT packets, the PMT pid, the video pid and codec.
@@ -101,8 +101,8 @@ namespace dorvovik
                 {
                     throw new InvalidOperationException("Recording storage is not available!");
                 }
-                var stopAt = DateTime.UtcNow.AddSeconds(durationSec);
-                bool extend = durationSec <= 0 || !IsRecording || (_stopTimer != null && stopAt > _stopAt);
+                var stopAt = durationSec > 0 ? DateTime.UtcNow.AddSeconds(durationSec) : DateTime.MaxValue;
+                bool extend = !IsRecording || stopAt > _stopAt;
                 if (!IsRecording)
                 {
                     IsRecording = true;
