@@ -19,8 +19,9 @@ ApiServerHost.Build(args).Run();
 public static class ApiServerHost
 {
     private const string SessionCookie = "session";
-    // dorvovik's own query uses the same gap (QueryDataCommandHandler)
-    private const long GapThresholdSeconds = 60;
+    // A group is what its playlist plays: segments that follow on from each other. Their times are whole
+    // seconds, so back-to-back segments can be a second apart.
+    private const long GapThresholdSeconds = 2;
 
     /// <summary>
     /// Settings come from the environment or the command line (--KEY=value), with the names MisaTro uses:
