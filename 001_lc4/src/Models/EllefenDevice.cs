@@ -145,6 +145,7 @@ namespace lc4.Models
             await session.LoginAsync(user, pass);
 
             var boxId = await EllefenApiClient.GetBoxIdAsync(session);
+            if (string.IsNullOrEmpty(boxId)) throw new EmptyBoxIdException();
             ServerSessionManager.Add(boxId, session);
 
             var device = new EllefenDevice(boxId, platform);
