@@ -14,8 +14,9 @@ namespace lc4.Models
         public partial string name { get; set; } = "";                   // Camera name
         /// <summary>
         /// Throws NullReferenceException while Device is unset, as it is after deserialization
-        /// until a device is assigned.
+        /// until a device is assigned; it is not serialized, so Copy works without a device.
         /// </summary>
+        [JsonIgnore]
         public string CameraId => $"{Device.BoxId}-{no}";       // Camera ID. Combination of Device.BoxId and no.
         public string input_video_command { get; set; } = "";   // Input video capture command
         public string input_video_type { get; set; } = "";      // Input video type :[local|onvif|rtsp]
