@@ -226,10 +226,9 @@ namespace lc4
 
         public static async Task<bool> AddCameraAsync()
         {
-            // Indexing assumes Devices is not empty; with zero devices this throws before the
-            // dialog is shown, and with two or more it reads the second entry rather than the
-            // first.
-            _ = Devices.Count == 1 ? Devices[0] : Devices[1];
+            // The first device, if any, is read; with none, the add-camera dialog reports the
+            // error instead of this line throwing.
+            _ = Devices.FirstOrDefault();
 
             (bool ok, Models.Camera? model) = await Views.ConnectCamera.ConnectCameraDialog.ShowAddCameraAsync();
             if(ok == false || model == null)
@@ -243,9 +242,9 @@ namespace lc4
                 using(Views.Dialogs.Popup.ShowLoading(Services.Resources.GetString("AddingCamera")))
                 {
                     r = await Services.Api.EllefenApiClient.AddCameraAsync(model);
-                    // The returned camera is added even when it is null; only the window open
-                    // below checks for null.
-                    Cameras.Add(r);
+                    // A null result is not added, so lookups in Cameras never meet a null entry.
+                    if (r != null)
+                        Cameras.Add(r);
                 }
 
                 if(r != null)
@@ -288,32 +287,40 @@ namespace lc4
         {
             // Only entry_event notifications are handled; other types and payloads that cannot be
             // read are ignored.
-            if (args.EventType != "entry_event") return;
-            
-            var payload = args.GetPayload<Models.EntryEvent>();
-            if (payload == null) return;
-
-            var device = args.Device;
-            var evt = await Services.Api.EllefenApiClient.GetAIEventAsync(device, payload.event_id);
-            
-            // A camera is matched by device BoxId plus camera number only; if none matches, the
-            // event is dropped without a popup.
-            Log.Information($"Recv entry_event BoxId={device.BoxId} CameraNo={evt.camera_no}");
-
-            // デバイスとカメラ番号のみで特定
-            var target = Cameras.FirstOrDefault(x => 
-                x.Device.BoxId == device.BoxId && x.no == evt.camera_no);
-
-            if (target is not null)
+            try
             {
-                evt.Camera = target;
-                // The popup and blink happen only for cameras with event_popup set; a null window
-                // from Open skips the blink.
-                if (target.event_popup)
+                if (args.EventType != "entry_event") return;
+            
+                var payload = args.GetPayload<Models.EntryEvent>();
+                if (payload == null) return;
+
+                var device = args.Device;
+                var evt = await Services.Api.EllefenApiClient.GetAIEventAsync(device, payload.event_id);
+            
+                // A camera is matched by device BoxId plus camera number only; if none matches, the
+                // event is dropped without a popup.
+                Log.Information($"Recv entry_event BoxId={device.BoxId} CameraNo={evt.camera_no}");
+
+                // デバイスとカメラ番号のみで特定
+                var target = Cameras.FirstOrDefault(x => 
+                    x.Device.BoxId == device.BoxId && x.no == evt.camera_no);
+
+                if (target is not null)
                 {
-                    var wnd = Views.CameraPopup.CameraWindow.Open(target);
-                    wnd?.StartAlertBlink(evt);
+                    evt.Camera = target;
+                    // The popup and blink happen only for cameras with event_popup set; a null window
+                    // from Open skips the blink.
+                    if (target.event_popup)
+                    {
+                        var wnd = Views.CameraPopup.CameraWindow.Open(target);
+                        wnd?.StartAlertBlink(evt);
+                    }
                 }
+            }
+            catch (Exception ex)
+            {
+                // A failed event lookup is logged rather than escaping this async void handler.
+                Log.Error(ex, "App OnRecvNotifyEvent failed.");
             }
         }
     }

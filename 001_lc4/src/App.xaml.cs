@@ -511,61 +511,69 @@ namespace lc4
         {
             // Only entry_event is handled. A null payload or an unknown camera ends the handler
             // without a popup or notification.
-            if (args.EventType == "entry_event")
+            try
             {
-                var ee = args.GetPayload<EntryEvent>();
-                if (ee == null)
-                    return;
-
-                var device = args.Device;
-                var evt = await EllefenApiClient.GetAIEventAsync(device, ee.event_id);
-                Log.Information($"Recv entry_event BoxId={device.BoxId} CameraNo={evt.camera_no}");
-
-                var camera = GetCamera(device.BoxId, evt.camera_no);
-                if (camera != null)
+                if (args.EventType == "entry_event")
                 {
-                    evt.Camera = camera;
+                    var ee = args.GetPayload<EntryEvent>();
+                    if (ee == null)
+                        return;
 
-                    if (camera.event_popup)
+                    var device = args.Device;
+                    var evt = await EllefenApiClient.GetAIEventAsync(device, ee.event_id);
+                    Log.Information($"Recv entry_event BoxId={device.BoxId} CameraNo={evt.camera_no}");
+
+                    var camera = GetCamera(device.BoxId, evt.camera_no);
+                    if (camera != null)
                     {
-                        var win = CameraWindow.Open(camera);
-                        win?.StartAlertBlink(evt, 15);
-                    }
+                        evt.Camera = camera;
 
-                    if (camera.event_app_notify)
-                    {
-                        var imageBytes = await EllefenApiClient.GetContentAsync(camera, evt.image_path);
-
-                        // Snapshots are cached under the SHA-256 of their bytes: 32 hash bytes
-                        // become 64 hex characters, plus ".jpg". An identical image is written
-                        // only once and reuses the existing file.
-                        var sha = Convert.ToHexString(SHA256.HashData(imageBytes)) + ".jpg";
-                        var cachePath = Path.Combine(TempFolderPath, sha);
-                        if (!File.Exists(cachePath))
+                        if (camera.event_popup)
                         {
-                            File.WriteAllBytes(cachePath, imageBytes);
+                            var win = CameraWindow.Open(camera);
+                            win?.StartAlertBlink(evt, 15);
                         }
 
-                        // event_time is in Unix seconds. The "f" format gives the full date with a
-                        // short time in the UI culture.
-                        var info = DateTimeOffset.FromUnixTimeSeconds(evt.event_time).LocalDateTime;
-                        var featureStr = info.ToString("f", CurrentUILanguage.Culture);
+                        if (camera.event_app_notify)
+                        {
+                            var imageBytes = await EllefenApiClient.GetContentAsync(camera, evt.image_path);
 
-                        // The "action", "event" and "device_id" keys are the ones
-                        // NotificationManager_NotificationInvoked reads back. Renaming one here
-                        // breaks opening the event on click.
-                        var notification = new AppNotificationBuilder()
-                            .AddArgument("action", "openEvent")
-                            .AddArgument("event", JsonSerializer.Serialize(evt))
-                            .AddArgument("device_id", device.BoxId)
-                            .AddText(Services.Resources.GetString("Detected"))
-                            .AddText($"{camera.Device.Name} {camera.name}")
-                            .AddText(featureStr)
-                            .SetHeroImage(new Uri(cachePath))
-                            .BuildNotification();
-                        AppNotificationManager.Default.Show(notification);
+                            // Snapshots are cached under the SHA-256 of their bytes: 32 hash bytes
+                            // become 64 hex characters, plus ".jpg". An identical image is written
+                            // only once and reuses the existing file.
+                            var sha = Convert.ToHexString(SHA256.HashData(imageBytes)) + ".jpg";
+                            var cachePath = Path.Combine(TempFolderPath, sha);
+                            if (!File.Exists(cachePath))
+                            {
+                                File.WriteAllBytes(cachePath, imageBytes);
+                            }
+
+                            // event_time is in Unix seconds. The "f" format gives the full date with a
+                            // short time in the UI culture.
+                            var info = DateTimeOffset.FromUnixTimeSeconds(evt.event_time).LocalDateTime;
+                            var featureStr = info.ToString("f", CurrentUILanguage.Culture);
+
+                            // The "action", "event" and "device_id" keys are the ones
+                            // NotificationManager_NotificationInvoked reads back. Renaming one here
+                            // breaks opening the event on click.
+                            var notification = new AppNotificationBuilder()
+                                .AddArgument("action", "openEvent")
+                                .AddArgument("event", JsonSerializer.Serialize(evt))
+                                .AddArgument("device_id", device.BoxId)
+                                .AddText(Services.Resources.GetString("Detected"))
+                                .AddText($"{camera.Device.Name} {camera.name}")
+                                .AddText(featureStr)
+                                .SetHeroImage(new Uri(cachePath))
+                                .BuildNotification();
+                            AppNotificationManager.Default.Show(notification);
+                        }
                     }
                 }
+            }
+            catch (Exception ex)
+            {
+                // A failed request is logged rather than escaping this async void handler.
+                Log.Error(ex, "App OnRecvApiServerNotifyEvent failed.");
             }
         }
 
