@@ -40,8 +40,9 @@ public static class Popup
     {
         title ??= Resources.GetString("Confirm");
 
+        // The dialog, like the window below, is built on the UI thread.
         if (xamlRoot is not null)
-            return ShowConfirmAsDialogAsync(message, title, xamlRoot, yesButtonText, noButtonText);
+            return RunOnUIThreadAsync(() => ShowConfirmAsDialogAsync(message, title, xamlRoot, yesButtonText, noButtonText));
 
         var tcs = new TaskCompletionSource<bool>();
         // The window must be built on the UI thread; the task is completed from the window's
@@ -73,17 +74,23 @@ public static class Popup
 
         if (xamlRoot is not null)
         {
-            var body = new PopupMessageBody { Title = title, Message = message };
-            body.ApplyKind(PopupKind.Loading);
-
-            var dialog = new ContentDialog
+            // The dialog is built on the UI thread, as the window below is.
+            DialogLoadingScope? scope = null;
+            RunOnUIThreadSync(() =>
             {
-                XamlRoot = xamlRoot,
-                Content = body
-            };
-            // 不等待 ShowAsync，Dispose 时由 Hide 关闭。
-            _ = dialog.ShowAsync();
-            return new DialogLoadingScope(dialog, body);
+                var body = new PopupMessageBody { Title = title, Message = message };
+                body.ApplyKind(PopupKind.Loading);
+
+                var dialog = new ContentDialog
+                {
+                    XamlRoot = xamlRoot,
+                    Content = body
+                };
+                // 不等待 ShowAsync，Dispose 时由 Hide 关闭。
+                _ = dialog.ShowAsync();
+                scope = new DialogLoadingScope(dialog, body);
+            });
+            return scope!;
         }
 
         // The window is created synchronously so the returned scope always holds a live window,
@@ -149,8 +156,9 @@ public static class Popup
 
     private static Task ShowSingleButtonPopupAsync(PopupKind kind, string message, string title, XamlRoot? xamlRoot)
     {
+        // The dialog, like the window below, is built on the UI thread.
         if (xamlRoot is not null)
-            return ShowSingleButtonAsDialogAsync(kind, message, title, xamlRoot);
+            return RunOnUIThreadAsync(async () => { await ShowSingleButtonAsDialogAsync(kind, message, title, xamlRoot); return true; });
 
         var tcs = new TaskCompletionSource<bool>();
         // Failures while creating the window, or while waiting for its result, reach the returned
@@ -239,6 +247,27 @@ public static class Popup
     }
 
     /// <summary>
+    /// Runs an async action on the UI thread as <see cref="RunOnUIThread"/> does; the returned task
+    /// ends with the action's result or failure.
+    /// </summary>
+    private static Task<T> RunOnUIThreadAsync<T>(Func<Task<T>> func)
+    {
+        var tcs = new TaskCompletionSource<T>();
+        RunOnUIThread(async () =>
+        {
+            try
+            {
+                tcs.TrySetResult(await func());
+            }
+            catch (Exception ex)
+            {
+                tcs.TrySetException(ex);
+            }
+        });
+        return tcs.Task;
+    }
+
+    /// <summary>
     /// 同步到 UI 线程执行（阻塞调用方直到完成）。Loading 开始路径使用，保证窗口创建完再返回。
     /// </summary>
     private static void RunOnUIThreadSync(Action action)
@@ -305,8 +334,12 @@ public static class Popup
             if (_disposed) return;
             _disposed = true;
             // Hide completes the ShowAsync task that was left unawaited when the dialog was
-            // opened.
-            _dialog.DispatcherQueue.TryEnqueue(() => _dialog.Hide());
+            // opened. On the dialog's thread it runs at once, so a dialog shown right after this
+            // on the same root finds none open.
+            if (_dialog.DispatcherQueue.HasThreadAccess)
+                _dialog.Hide();
+            else
+                _dialog.DispatcherQueue.TryEnqueue(() => _dialog.Hide());
         }
     }
 }
