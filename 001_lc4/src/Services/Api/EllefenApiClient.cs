@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Net.Http.Json;
 using System.Text;
 using System.Text.Json;
@@ -81,11 +82,13 @@ public static class EllefenApiClient
     public static async Task<IReadOnlyList<RecordingGroup>> GetRecordingGroupsAsync(
         Camera camera, int year, int month, int day, CancellationToken ct = default)
     {
-        var tzOffset = (int)TimeZoneInfo.Local.GetUtcOffset(DateTime.Now).TotalMinutes;
+        // The offset is the one in force at the start of the requested day, which may differ from
+        // today's across a daylight-saving change.
+        var tzOffset = (int)TimeZoneInfo.Local.GetUtcOffset(new DateTime(year, month, day)).TotalMinutes;
 
         // The date is built from local calendar parts. An impossible day, such as 31 in April,
         // throws ArgumentOutOfRangeException before any request is sent.
-        var dateStr = new DateTime(year, month, day).ToString("yyyy-MM-dd");
+        var dateStr = new DateTime(year, month, day).ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
 
         var groups = await GetAsync<IReadOnlyList<RecordingGroup>>(
             camera.Device.Session,
@@ -104,9 +107,9 @@ public static class EllefenApiClient
     public static async Task<IReadOnlyList<AIEvent>> GetAIEventsAsync(
         Camera camera, int year, int month, int day, CancellationToken ct = default)
     {
-        var tzOffset = (int)TimeZoneInfo.Local.GetUtcOffset(DateTime.Now).TotalMinutes;
+        var tzOffset = (int)TimeZoneInfo.Local.GetUtcOffset(new DateTime(year, month, day)).TotalMinutes;
 
-        var dateStr = new DateTime(year, month, day).ToString("yyyy-MM-dd");
+        var dateStr = new DateTime(year, month, day).ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
 
         var doc = await GetAsync<JsonElement>(
             camera.Device.Session,

@@ -82,6 +82,8 @@ public abstract class ProcessWatcher : IDisposable
             process.BeginOutputReadLine();
             process.BeginErrorReadLine();
 
+            // The replaced process has exited; its handles are released here.
+            this._watcherProcess?.Dispose();
             this._watcherProcess = process;
             return true;
         }
@@ -140,6 +142,7 @@ public abstract class ProcessWatcher : IDisposable
                 }
             }
             // A null process tells the monitor loop to end.
+            _watcherProcess?.Dispose();
             _watcherProcess = null;
         }
     }

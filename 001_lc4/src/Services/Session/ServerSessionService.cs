@@ -50,7 +50,7 @@ public class ServerSessionService : IDisposable {
 
     public async Task LogoutAsync(CancellationToken ct = default) {
         try {
-            await HttpClient.GetAsync("/logout", ct);
+            using var resp = await HttpClient.GetAsync("/logout", ct);
         } catch {
             // ignore
         } finally {
