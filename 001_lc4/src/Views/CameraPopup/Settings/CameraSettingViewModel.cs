@@ -250,6 +250,10 @@ namespace lc4.Views.CameraPopup.Settings
         [RelayCommand]
         public async Task UpdateAISettingsAsync()
         {
+            // Taken like UpdateCameraAsync, so the copy below holds a name or reconnect change
+            // still being sent and the two saves don't overwrite each other on the server.
+            await _updateLock.WaitAsync();
+
             try
             {
                 IsProcessing = true;
@@ -304,6 +308,7 @@ namespace lc4.Views.CameraPopup.Settings
             finally
             {
                 IsProcessing = false;
+                _updateLock.Release();
             }
         }
 
