@@ -24,6 +24,7 @@ public sealed partial class LiveRecordToggle : UserControl
     private const double ThumbInset = 3;
 
     private readonly TranslateTransform ThumbTransform = new();
+    private Storyboard? _thumbStoryboard;
 
     public event EventHandler<ViewMode>? ModeChanged;
 
@@ -106,13 +107,18 @@ public sealed partial class LiveRecordToggle : UserControl
 
         if (!animate)
         {
+            // A finished storyboard still holds its end values over the ones set here, so it is
+            // stopped first.
+            _thumbStoryboard?.Stop();
             ThumbTransform.X = thumbOffsetX;
             Thumb.Width = thumbWidth;
             return;
         }
 
-        // Each call starts a new storyboard aimed at the same transform and width.
+        // Each call starts a new storyboard aimed at the same transform and width; the last one is
+        // kept so a later direct placement can stop it.
         var storyboard = new Storyboard();
+        _thumbStoryboard = storyboard;
 
         var thumbMove = new DoubleAnimation
         {
@@ -127,7 +133,9 @@ public sealed partial class LiveRecordToggle : UserControl
         {
             To = thumbWidth,
             Duration = TimeSpan.FromMilliseconds(180),
-            EasingFunction = new CubicEase { EasingMode = EasingMode.EaseOut }
+            EasingFunction = new CubicEase { EasingMode = EasingMode.EaseOut },
+            // Width animates on the UI thread (a dependent animation), which runs only when enabled.
+            EnableDependentAnimation = true
         };
         Storyboard.SetTarget(thumbSize, Thumb);
         Storyboard.SetTargetProperty(thumbSize, "Width");
