@@ -139,6 +139,14 @@ public sealed partial class ZoomableContentControl : UserControl
         ContentTransform.TranslateX = clamped.X;
         ContentTransform.TranslateY = clamped.Y;
 
+        // A pan in progress continues from the zoomed offset, not from where the drag began.
+        if (_isPanning)
+        {
+            _panPointerStart = pointerPos;
+            _panStartTranslateX = clamped.X;
+            _panStartTranslateY = clamped.Y;
+        }
+
         ZoomChanged?.Invoke(this, _zoomScale);
     }
 
@@ -152,9 +160,10 @@ public sealed partial class ZoomableContentControl : UserControl
         if (viewW <= 0 || viewH <= 0 || scale <= MinZoomScale) return new Point(0, 0);
 
         // When scaled, content's bounds extend beyond the clip by (scale-1)*viewSize.
-        // Translate range therefore: [-(scale-1)*viewW, 0]
-        double minTx = -(viewW * (scale - 1));
-        double minTy = -(viewH * (scale - 1));
+        // Translate range therefore: [-(scale-1)*viewW, 0]; below a scale of 1 (a MinZoomScale
+        // under 1) the content is smaller than the clip and stays at the origin.
+        double minTx = -(viewW * Math.Max(scale - 1, 0));
+        double minTy = -(viewH * Math.Max(scale - 1, 0));
         double maxTx = 0;
         double maxTy = 0;
         double cx = Math.Clamp(tx, minTx, maxTx);
