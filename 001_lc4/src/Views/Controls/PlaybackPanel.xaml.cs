@@ -253,6 +253,12 @@ namespace lc4.Views.Controls
                 // The token is only checked after the fetch and after buffering, so a cancelled
                 // load still completes its request but returns null instead of an image.
                 var thumbnail = await LoadThumbnailAsync(evt.Camera, imagePath, cts.Token);
+                // A newer call has shown another event or started its own load meanwhile; it owns
+                // the image and the recording poll, so this one stops here.
+                if (_showingEvent != evt || cts.IsCancellationRequested)
+                {
+                    return;
+                }
                 if (thumbnail != null)
                 {
                     EventImage.Source = thumbnail;

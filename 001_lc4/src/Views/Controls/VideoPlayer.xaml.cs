@@ -184,6 +184,13 @@ namespace lc4.Views.Controls
             {
                 return;
             }
+            catch
+            {
+                // A source that could not be created raises no MediaOpened or MediaFailed, so the
+                // loading overlay is hidden here.
+                SetLoading(false);
+                throw;
+            }
             finally
             {
                 _playLock.Release();
