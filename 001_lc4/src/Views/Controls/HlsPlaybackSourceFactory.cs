@@ -18,13 +18,24 @@ public static class HlsPlaybackSourceFactory
             .TryAppendWithoutValidation("Cookie", cookieHeader);
 
         var manifestUri = new Uri(manifestUrl);
-        var creationResult = await AdaptiveMediaSource.CreateFromUriAsync(
-            manifestUri,
-            httpClient
-        );
+        AdaptiveMediaSourceCreationResult creationResult;
+        try
+        {
+            creationResult = await AdaptiveMediaSource.CreateFromUriAsync(
+                manifestUri,
+                httpClient
+            );
+        }
+        catch
+        {
+            httpClient.Dispose();
+            throw;
+        }
 
         // Any non-success creation status yields null, so callers must handle a stream that could
-        // not be opened.
+        // not be opened. Only a created source keeps the client for its segment requests.
+        if (creationResult.Status != AdaptiveMediaSourceCreationStatus.Success)
+            httpClient.Dispose();
         return creationResult.Status != AdaptiveMediaSourceCreationStatus.Success
             ? null
             : MediaSource.CreateFromAdaptiveMediaSource(

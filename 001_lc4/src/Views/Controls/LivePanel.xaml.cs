@@ -326,8 +326,8 @@ public sealed partial class LivePanel : global::Microsoft.UI.Xaml.Controls.UserC
             }
         }
 
-        // The button turns red or grey at once for feedback. If the request fails it is not
-        // reverted here; the real state arrives later through RecordingStateChanged.
+        // The button turns red or grey at once for feedback. If the request fails it goes back to
+        // the current state, since no RecordingStateChanged follows a change that never happened.
         UpdateRecordButtonAppearance(nextState);
 
         try
@@ -344,6 +344,7 @@ public sealed partial class LivePanel : global::Microsoft.UI.Xaml.Controls.UserC
         catch (Exception ex)
         {
             Log.Error(ex, $"EllefenApiClient {(nextState ? nameof(EllefenApiClient.StartRecordingAsync) : nameof(EllefenApiClient.StopRecordingAsync))} failed.");
+            UpdateRecordButtonAppearance(IsRecording);
             Popup.ShowError(lc4.Services.Resources.GetString("OperationCouldNotBeCompleted"), null, this.Content.XamlRoot);
         }
     }        
@@ -391,43 +392,59 @@ public sealed partial class LivePanel : global::Microsoft.UI.Xaml.Controls.UserC
         StopPtz();
     }
 
-    private void StartPtz(string direction)
+    private async void StartPtz(string direction)
     {
         if (_camera == null)
             return;
 
-        switch (direction)
+        try
         {
-            case "Up":
-                // The request is not awaited, so the press handler returns at once and a failure
-                // here is never surfaced to the user. Speed is signed by direction, e.g. PTZSpeed
-                // 0.5 sends +0.5 for up and -0.5 for down.
-                EllefenApiClient.PTZTiltAsync(_camera, 1.0 * PTZSpeed);
-                break;
-            case "Down":
-                EllefenApiClient.PTZTiltAsync(_camera, -1.0 * PTZSpeed);
-                break;
-            case "Left":
-                EllefenApiClient.PTZPanAsync(_camera, -1.0 * PTZSpeed);
-                break;
-            case "Right":
-                EllefenApiClient.PTZPanAsync(_camera, 1.0 * PTZSpeed);
-                break;
-            case "ZoomIn":
-                EllefenApiClient.PTZZoomAsync(_camera, 1.0 * PTZSpeed);
-                break;
-            case "ZoomOut":
-                EllefenApiClient.PTZZoomAsync(_camera, -1.0 * PTZSpeed);
-                break;
+            switch (direction)
+            {
+                case "Up":
+                    // The press handler returns at the first await; a failure is logged and shown.
+                    // Speed is signed by direction, e.g. PTZSpeed 0.5 sends +0.5 for up and -0.5
+                    // for down.
+                    await EllefenApiClient.PTZTiltAsync(_camera, 1.0 * PTZSpeed);
+                    break;
+                case "Down":
+                    await EllefenApiClient.PTZTiltAsync(_camera, -1.0 * PTZSpeed);
+                    break;
+                case "Left":
+                    await EllefenApiClient.PTZPanAsync(_camera, -1.0 * PTZSpeed);
+                    break;
+                case "Right":
+                    await EllefenApiClient.PTZPanAsync(_camera, 1.0 * PTZSpeed);
+                    break;
+                case "ZoomIn":
+                    await EllefenApiClient.PTZZoomAsync(_camera, 1.0 * PTZSpeed);
+                    break;
+                case "ZoomOut":
+                    await EllefenApiClient.PTZZoomAsync(_camera, -1.0 * PTZSpeed);
+                    break;
+            }
+        }
+        catch (Exception ex)
+        {
+            Log.Error(ex, "EllefenApiClient PTZ move failed.");
+            Popup.ShowError(lc4.Services.Resources.GetString("OperationCouldNotBeCompleted"), null, this.Content.XamlRoot);
         }
     }
 
-    private void StopPtz()
+    private async void StopPtz()
     {
         if (_camera == null)
             return;
 
-        EllefenApiClient.PTZStopAsync(_camera);
+        try
+        {
+            await EllefenApiClient.PTZStopAsync(_camera);
+        }
+        catch (Exception ex)
+        {
+            Log.Error(ex, $"EllefenApiClient.{nameof(EllefenApiClient.PTZStopAsync)} failed.");
+            Popup.ShowError(lc4.Services.Resources.GetString("OperationCouldNotBeCompleted"), null, this.Content.XamlRoot);
+        }
     }
 
     private void AILiveButton_Click(object sender, RoutedEventArgs e)

@@ -149,7 +149,7 @@ public sealed partial class PreviewPanel : UserControl, IDisposable
         {
             try
             {
-                var jpeg = await EllefenApiClient.GetVideoFrameAsync(camera, default);
+                var jpeg = await EllefenApiClient.GetVideoFrameAsync(camera, ct);
                 await DecodeAndSwapAsync(jpeg);
                 // The list's recording indicator follows the camera, which only an open live view
                 // updates otherwise.

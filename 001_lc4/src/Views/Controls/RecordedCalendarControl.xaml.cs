@@ -145,10 +145,11 @@ public sealed partial class RecordedCalendarControl : UserControl
         try
         {
             // Read before the await, so the returned day numbers are combined with the month they
-            // were requested for.
+            // were requested for; a reply for a month paged away from meanwhile is dropped.
             var year = _displayedMonth.Year;
             var month = _displayedMonth.Month;
             var days = await EllefenApiClient.GetRecordingDatesAsync(_camera, year, month);
+            if (_displayedMonth.Year != year || _displayedMonth.Month != month) return;
             _recordedDates = days.Select(d => new DateTime(year, month, d)).ToHashSet();
             foreach (var (date, item) in _realizedDayItems)
                 ApplyRecordingState(item, date);

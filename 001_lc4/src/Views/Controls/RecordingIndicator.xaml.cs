@@ -22,6 +22,8 @@ public sealed partial class RecordingIndicator : Microsoft.UI.Xaml.Controls.User
         // Stop the storyboard when the control unloads so the blink doesn't
         // keep running invisibly after the control leaves the visual tree.
         Unloaded += (_, _) => BlinkStoryboard.Stop();
+        // Reloaded while still recording (e.g. after navigation), the blink starts again.
+        Loaded += (_, _) => { if (IsRecording) BlinkStoryboard.Begin(); };
         // Called by hand because the changed callback never fires for the 1.0 default. It must
         // come after InitializeComponent, since Dot, Label and Root are only assigned there.
         ApplyScale(IndicatorScale);

@@ -88,7 +88,7 @@ public sealed partial class SelectRecStoragePanel : UserControl, IDialogContent
                     string vendorName = !string.IsNullOrWhiteSpace(ss.Vendor) ? ss.Vendor : s.Vendor;
                     string displayName = !string.IsNullOrWhiteSpace(ss.Label)
                     ? $"{ss.Label} ({vendorName} {device_path}) {ss.Size}"
-                    : $"{s.Vendor} {s.Model} {device_path} {ss.Size}";
+                    : $"{vendorName} {s.Model} {device_path} {ss.Size}";
 
                     this.ExtStorageComboBox.Items.Add(new ComboBoxItem
                     {
