@@ -134,6 +134,12 @@ public class ExtCommunicationServer : IDisposable
                         continue;
                     }
                 }
+                // A browser marks what a web page sends (Origin, Sec-Fetch-Site); only direct clients are served.
+                if (context.Request.Headers["Origin"] != null || (context.Request.Headers["Sec-Fetch-Site"] ?? "none") != "none")
+                {
+                    SendErrorResponse(context, 403);
+                    continue;
+                }
                 _ = Task.Run(() => OnRequested(context));
             }
             catch (HttpListenerException) when (_cts?.IsCancellationRequested ?? true)
@@ -149,9 +155,14 @@ public class ExtCommunicationServer : IDisposable
 
     private void OnRequested(HttpListenerContext context)
     {
-        if (_cts == null || _cts.IsCancellationRequested)
+        CancellationToken ct;
+        lock (_lock)
         {
-            return;
+            if (_cts == null || _cts.IsCancellationRequested)
+            {
+                return;
+            }
+            ct = _cts.Token;
         }
         Util.Log.Debug("OnRequested");
         try
@@ -177,11 +188,11 @@ public class ExtCommunicationServer : IDisposable
                 {
                     throw new InvalidOperationException($"Invalid CameraNo! [action={action} No.{cameraNo}]");
                 }
-                handler(context, pipeName, cameraNo, _cts.Token);
+                handler(context, pipeName, cameraNo, ct);
             }
             else if (_sysActionHandlers.TryGetValue(key, out var handler2))
             {
-                handler2(context, _cts.Token);
+                handler2(context, ct);
             }
             else
             {
@@ -418,17 +429,12 @@ public class ExtCommunicationServer : IDisposable
         }
         var res = DORVOVIKComunicator.SimpleAction(pipeName, action, bodyString, ct);
         context.Response.StatusCode = res.response == "ok" ? 200 : 401;
-        context.Response.AddHeader("Access-Control-Allow-Origin", "*");
         context.Response.Close();
     }
 
     public static void SendResponse(HttpListenerContext context, string contentType = "", byte[]? body = null, Dictionary<string, string>? headers = null)
     {
         context.Response.StatusCode = 200;
-        context.Response.AddHeader("Access-Control-Allow-Origin", "*");
-        context.Response.AddHeader("Access-Control-Allow-Methods", "*");
-        context.Response.AddHeader("Access-Control-Allow-Headers", "*");
-        context.Response.AddHeader("Access-Control-Expose-Headers", "*");
         if (headers != null)
         {
             foreach (var header in headers)
