@@ -89,8 +89,8 @@ public class DORVOVIKComunicator
     private static NamedPipeClientStream? ConnectToDORVOVIK(string pipe_name)
     {
         // Instances are named "<pipe_name>-0" through "-4". The scan starts at NEXT_CONNECTION_ID
-        // and does not wrap, so a start of 3 tries only -3 and -4. Each try can block up to 3 s.
-        for (int i = NEXT_CONNECTION_ID; i < MAX_CONNECTIONS; i++)
+        // and wraps, so a start of 3 tries -3, -4, -0, -1 and -2. Each try can block up to 3 s.
+        for (int n = 0, i = NEXT_CONNECTION_ID; n < MAX_CONNECTIONS; n++, i = (i + 1) % MAX_CONNECTIONS)
         {
             var connecting_pipe_name = pipe_name + "-" + i;
 
@@ -149,6 +149,8 @@ public class DORVOVIKComunicator
 
     private static T WaitForResponse<T>(Stream pipe, CancellationToken ct)
     {
+        // Cancelling closes the pipe, which ends a read that waits on a stalled module.
+        using var cancel = ct.Register(pipe.Dispose);
         using var response_json_stream = new MemoryStream();
 
         // CR bytes are dropped, and header lines are joined without separators until the first
@@ -207,6 +209,7 @@ public class DORVOVIKComunicator
     public static GetVideoFrameResponse GetVideoFrame(string pipe_name, CancellationToken ct)
     {
         using var pipe = SendCommand(pipe_name, "get_video_frame");
+        using var cancel = ct.Register(pipe.Dispose);
         GetVideoFrameResponse response = WaitForResponse<GetVideoFrameResponse>(pipe, ct);
         // The header must be read first, and size must be positive before the frame bytes are read
         // from the same pipe.

@@ -29,7 +29,7 @@ public class MisaTro : IDisposable
     private RpcReceiver? _rpcReceiver;
     private GetDeviceInfoCommandHandler? _getDeviceInfoCommandHandler;
     private Config _config = new Config();
-    // KillCap と CheckCapProcesses を排他し、再起動したプロセスの ID を上書きしないようにする
+    // KillCap と CheckCapProcesses、カメラ一覧の変更を排他し、再起動したプロセスの ID を上書きしないようにする
     private readonly object _capProcessLock = new();
     private ExtCommunicationServer _extServer = new ExtCommunicationServer();
 
@@ -177,7 +177,14 @@ public class MisaTro : IDisposable
 
             if(_config.cap[i].ProcessId == -1)
             {
-                _config.cap[i].ProcessId = LaunchCap(_config.cap[i]);
+                try
+                {
+                    _config.cap[i].ProcessId = LaunchCap(_config.cap[i]);
+                }
+                catch(Exception e)
+                {
+                    Log.Error(e);
+                }
             }
         }
     }
@@ -383,6 +390,7 @@ public class MisaTro : IDisposable
         }
 
         info.no = camera_no;
+        lock (_capProcessLock)
         _config.cap.Add(info);
         await _config.SaveToFileAsync(ConfigFilePath);
 
@@ -413,6 +421,7 @@ public class MisaTro : IDisposable
         }
         var capInfo = caps.ElementAt(0);
 
+        lock (_capProcessLock)
         _config.cap.Remove(capInfo);
         await _config.SaveToFileAsync(ConfigFilePath);
         KillCap(capInfo);
@@ -453,8 +462,11 @@ public class MisaTro : IDisposable
             + JsonSerializer.Serialize(info, new JsonSerializerOptions{ WriteIndented = true })
             + "\n-----------------------------------------------\n");
 
-        info.ProcessId = current.ProcessId;
-        _config.cap[index] = info;
+        lock (_capProcessLock)
+        {
+            info.ProcessId = current.ProcessId;
+            _config.cap[index] = info;
+        }
         await _config.SaveToFileAsync(ConfigFilePath);
 
         // update device info
