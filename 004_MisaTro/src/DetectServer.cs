@@ -81,6 +81,9 @@ public class DetectServer(string scriptPath, string modelFileName) : IDisposable
             process.Exited += (s, e) =>
             {
                 Util.Log.Warn($"[DetectServer] Exit. (ExitCode={process.ExitCode})");
+                // Only the pid is kept, so the process object is released here once its output has been read.
+                process.WaitForExit();
+                process.Dispose();
             };
             process.Start();
             process.BeginOutputReadLine();

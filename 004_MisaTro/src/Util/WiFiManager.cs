@@ -94,13 +94,13 @@ internal class WiFiManager
 
     private static void BackupProfile(string ssid)
     {
-        // The keyfile is expected to be named after the SSID. Otherwise the first file whose path
+        // The keyfile is expected to be named after the SSID. Otherwise the first file whose name
         // contains the SSID is used, and when several match, the order from GetFiles decides.
         string profilePath = Path.Combine(NMConnnectionsDir, $"{ssid}.nmconnection");
         if (!File.Exists(profilePath))
         {
             string? fallback = Directory.GetFiles(NMConnnectionsDir, "*.nmconnection")
-                .FirstOrDefault(f => f.Contains(ssid));
+                .FirstOrDefault(f => Path.GetFileName(f).Contains(ssid));
 
             if (fallback is null)
                 throw new Exception($"Fail to backup! {ssid} : Cloud not find {profilePath}!");
@@ -146,7 +146,7 @@ internal class WiFiManager
         var backupPath = Directory.GetFiles(BackupDir, "*.nmconnection")
             .FirstOrDefault(f => Path.GetFileNameWithoutExtension(f) == ssid)    // 파일명과 SSID 완전 일치
             ?? Directory.GetFiles(BackupDir, "*.nmconnection")
-                .FirstOrDefault(f => f.Contains(ssid));                          // 부분 일치 fallback
+                .FirstOrDefault(f => Path.GetFileName(f).Contains(ssid));        // 부분 일치 fallback
 
         if (backupPath == null)
             return;
