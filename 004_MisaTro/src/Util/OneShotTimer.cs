@@ -19,7 +19,8 @@ public class OneShotTimer : IDisposable
             delay = TimeSpan.Zero;
         }
 
-        // The delay starts here, so Elapsed reaches only handlers attached before it ends.
+        // The delay starts here; Elapsed is raised on a pool thread, not inside the constructor, so a
+        // handler attached right after it is called even for a zero delay.
         _timerTask = RunAsync(delay, _cts.Token);
     }
 
@@ -27,6 +28,7 @@ public class OneShotTimer : IDisposable
     {
         try
         {
+            await Task.Yield();
             await Task.Delay(delay, cancellationToken);
             Elapsed?.Invoke(this, EventArgs.Empty);
         }
