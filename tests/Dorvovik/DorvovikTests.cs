@@ -194,4 +194,11 @@ public class DorvovikTests(DorvovikFixture f)
         Assert.Equal("""{"label":"person"}""", r.GetString(4));
         Assert.Equal(6, new FileInfo(r.GetString(2)).Length);
     }
+
+    [Fact]
+    public void DbFileIsReadWriteForOwnerAndGroupOnly()
+    {
+        Assert.Equal(UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.GroupRead | UnixFileMode.GroupWrite,
+            File.GetUnixFileMode(f.Db));
+    }
 }

@@ -132,13 +132,13 @@ namespace dorvovik.LocalDB
             // changed below.
             using var db = new LocalDBContext(dbFilePath);
             await db.InitializeAsync();
-            // Mode 0666 on the database file lets other users and processes open it for writing.
+            // Mode 0660 on the database file lets the owner's and its group's processes (MisaTro,
+            // dorvovik, the API server) open it for writing, and no other user.
             if(OperatingSystem.IsLinux())
             {
-                // Set read/write permission for all
+                // Set read/write permission for owner and group
                 File.SetUnixFileMode(
                     dbFilePath,
-                    UnixFileMode.OtherWrite | UnixFileMode.OtherRead |
                     UnixFileMode.GroupWrite | UnixFileMode.GroupRead |
                     UnixFileMode.UserWrite | UnixFileMode.UserRead
                 );
@@ -153,7 +153,6 @@ namespace dorvovik.LocalDB
                     {
                         File.SetUnixFileMode(
                             fp,
-                            UnixFileMode.OtherWrite | UnixFileMode.OtherRead |
                             UnixFileMode.GroupWrite | UnixFileMode.GroupRead |
                             UnixFileMode.UserWrite | UnixFileMode.UserRead
                         );
