@@ -158,6 +158,8 @@ namespace dorvovik
         {
             Console.CancelKeyPress += (s, e) =>
             {
+                // The process is kept alive so the loop can run Stop and end the encoder processes.
+                e.Cancel = true;
                 _exit = true;
                 _cancelTokenSource?.Cancel();
             };
@@ -304,10 +306,10 @@ namespace dorvovik
 
             if (RuntimeInformation.IsOSPlatform(OSPlatform.Windows))
             {
-                if (InputVideoType == "onvif" || InputVideoType == "rtsp")
+                if ((InputVideoType == "onvif" || InputVideoType == "rtsp") && !InputVideoCommand.StartsWith("-rtsp_transport tcp "))
                 {
-                    // Prepended so the transport option comes before the rest of the input
-                    // command.
+                    // Prepended once, on the first pass, so the transport option comes before the
+                    // rest of the input command.
                     InputVideoCommand = "-rtsp_transport tcp " + InputVideoCommand;
                 }
             }
