@@ -195,7 +195,7 @@ namespace dorvovik.LocalDB
         private static long GetHalfHourSlot(long unixSeconds) => unixSeconds / HalfHourSeconds;
 
         /// <summary>
-        /// Collapses a chronologically ordered group of movie records into one continuous movie summary, using the first segment's start time and the last segment's end time.
+        /// Collapses a chronologically ordered group of movie records into one continuous movie summary, using the first segment's start time and the latest end time of its segments.
         /// </summary>
         /// <param name="group">The chronologically ordered movie records in the clip.</param>
         /// <returns>The merged continuous movie summary.</returns>
@@ -203,7 +203,7 @@ namespace dorvovik.LocalDB
         {
             CameraNo = group[0].CameraNo,
             StartTime = group[0].StartTime,
-            EndTime = group[^1].EndTime,  // last element
+            EndTime = group.Max(m => m.EndTime),  // an earlier, longer segment can end after the last one
             ThumbnailPath = group[0].ThumbnailPath,
         };
     }

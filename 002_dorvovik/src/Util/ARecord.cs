@@ -21,7 +21,7 @@ namespace dorvovik.Util
         /// </summary>
         private static string LaunchArecord()
         {
-            var process = new Process()
+            using var process = new Process()
             {
                 StartInfo = new ProcessStartInfo()
                 {
@@ -39,7 +39,9 @@ namespace dorvovik.Util
                 process.Start();
                 using (StreamReader reader = process.StandardOutput)
                 {
-                    return reader.ReadToEnd();
+                    string output = reader.ReadToEnd();
+                    process.WaitForExit();
+                    return output;
                 }
             }
             catch (Exception ex)
